@@ -1,0 +1,19 @@
+/*
+ * A token argument prints OK and exits; otherwise the app configures, then marks this thread as
+ * the interface thread.
+ */
+using RALDANO.ScannerBridge.Desktop;
+using RALDANO.ScannerBridge.Desktop.Core;
+using RALDANO.ScannerBridge.Host.Services.Logging;
+
+if (args.Contains(AppCheck.Token))
+{
+    Console.WriteLine("OK");
+    return 0;
+}
+
+
+Configure(args);
+RALDANOUiThread.MarkCurrentThread();
+
+return 0;
