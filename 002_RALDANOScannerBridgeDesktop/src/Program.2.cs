@@ -30,8 +30,10 @@ internal static class Program
     private static IHost? _host;
     private static Mutex? _singleInstanceMutex;
 
-    [STAThread]
-    static void Main(string[] args)
+    /// <summary>
+    /// The full start that the entry point in Program.cs hands a normal start to.
+    /// </summary>
+    internal static void Configure(string[] args)
     {
         if (args.Length > 0)
         {
@@ -121,7 +123,7 @@ internal static class Program
         }
     }
 
-    static IHostBuilder CreateHostBuilder(string[] args)
+    internal static IHostBuilder CreateHostBuilder(string[] args)
     {
         return Host.CreateDefaultBuilder(args).UseSerilog()
             .ConfigureAppConfiguration((context, config) =>

@@ -4,7 +4,7 @@
  */
 using RALDANO.ScannerBridge.Desktop;
 using RALDANO.ScannerBridge.Desktop.Core;
-using RALDANO.ScannerBridge.Host.Services.Logging;
+using static RALDANO.ScannerBridge.Desktop.Program;
 
 if (args.Contains(AppCheck.Token))
 {

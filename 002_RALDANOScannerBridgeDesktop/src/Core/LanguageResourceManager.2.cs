@@ -15,6 +15,7 @@ namespace RALDANO.ScannerBridge.Desktop.Core
         /// GetString receives the literal, not the property name, so renaming a property leaves its
         /// lookup key unchanged.
         /// </summary>
+        public static string LBL_FORM_TITLE => GetString("LBL_FORM_TITLE");
         public static string LBL_ABOUT => GetString("LBL_ABOUT");
         public static string LBL_SCAN => GetString("LBL_SCAN");
         public static string LBL_SCAN_PREVIEW => GetString("LBL_SCAN_PREVIEW");

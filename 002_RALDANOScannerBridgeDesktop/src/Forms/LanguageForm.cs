@@ -2,7 +2,7 @@
  * Shows a borderless dialog listing five interface languages, with the stored language
  * preselected. On Apply, the chosen item is compared with SelectedLanguage. If it differs, the new
  * value goes into the shared settings object, which is wrapped in SettingsBox and written to
- * settings.json under the common application data folder, and then the process restarts. Choosing
+ * FenmeRia/config/scannerbridge.json under the common application data folder, and then the process restarts. Choosing
  * the current language just closes with OK, and Cancel closes with Cancel.
  */
 using RALDANO.ScannerBridge.Contracts.Enums;
@@ -140,14 +140,14 @@ public class LanguageForm : Form
 
                     var basePath = Path.Combine(
     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-    "AWS","FenmeRia");
+    "FenmeRia", "config");
 
                     // The folder is created when absent so WriteAllText does not fail on a first
-                    // run; an existing settings.json is overwritten whole.
+                    // run; an existing scannerbridge.json is overwritten whole.
                     if (!Directory.Exists(basePath))
                         Directory.CreateDirectory(basePath);
 
-                   var tempPath = Path.Combine(basePath, "settings.json");
+                   var tempPath = Path.Combine(basePath, "scannerbridge.json");
                     var wrapped = new SettingsBox<RALDANODesktopSettings>(_settings.Value);
                     var json = JsonSerializer.Serialize(wrapped, new JsonSerializerOptions { WriteIndented = true });
                     File.WriteAllText(tempPath, json);

@@ -7,7 +7,6 @@
  */
 using RALDANO.ScannerBridge.Contracts.DTOs;
 using RALDANO.ScannerBridge.Contracts.Enums;
-using RALDANO.ScannerBridge.Core.Licensing;
 using RALDANO.ScannerBridge.Desktop.Core;
 using Microsoft.Extensions.Logging;
 

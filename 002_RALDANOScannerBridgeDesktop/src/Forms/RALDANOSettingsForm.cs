@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Forms;
 using RALDANO.ScannerBridge.Contracts.Enums;
-using RALDANO.ScannerBridge.Contracts.Models;
 using RALDANO.ScannerBridge.Contracts.Settings;
 using RALDANO.ScannerBridge.Desktop.Core;
 using RALDANO.ScannerBridge.Desktop.Interfaces;
@@ -484,7 +483,7 @@ public class RALDANOSettingsForm : Form
             var logPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "FenmeRia",
-                "Logs");
+                "config");
 
             // CreateDirectory also creates any missing parent folders, so the first save works
             // even if the FenmeRia folder is absent.
@@ -492,7 +491,7 @@ public class RALDANOSettingsForm : Form
                 Directory.CreateDirectory(logPath);
 
             // Save to config file
-            var configPath = Path.Combine(logPath, "config.json");
+            var configPath = Path.Combine(logPath, "scannerbridge.json");
             // The whole settings object is wrapped in SettingsBox before serializing, so the JSON
             // shape follows that wrapper rather than the bare settings type.
             var config = new SettingsBox<RALDANODesktopSettings>(_settings);

@@ -8,6 +8,8 @@
  * new, and the caller must dispose it.
  */
 using OpenCvSharp;
+using Point = OpenCvSharp.Point;
+using Size = OpenCvSharp.Size;
 
 namespace RALDANO.ScannerBridge.Desktop.ImagePreprocessing;
 

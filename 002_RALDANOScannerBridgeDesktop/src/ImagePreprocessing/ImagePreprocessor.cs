@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using OpenCvSharp;
+using Size = OpenCvSharp.Size;
 
 namespace RALDANO.ScannerBridge.Desktop.ImagePreprocessing
 {
@@ -729,7 +730,7 @@ namespace RALDANO.ScannerBridge.Desktop.ImagePreprocessing
             }
 
             var result = new Mat();
-            using (var lutMat = new Mat(1, 256, MatType.CV_8UC1, lut))
+            using (var lutMat = Mat.FromPixelData(1, 256, MatType.CV_8UC1, lut))
             {
                 Cv2.LUT(source, lutMat, result);
             }

@@ -5,7 +5,6 @@
 using System;
 using RALDANO.ScannerBridge.Contracts.DTOs;
 using RALDANO.ScannerBridge.Contracts.Enums;
-using RALDANO.ScannerBridge.Contracts.Interfaces;
 using Microsoft.Extensions.Logging;
 using ZXing;
 

@@ -16,7 +16,6 @@ using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using System.Drawing;
 using ZXing;
-using ZXing.Windows.Compatibility;
 
 namespace RALDANO.ScannerBridge.Desktop.Services;
 

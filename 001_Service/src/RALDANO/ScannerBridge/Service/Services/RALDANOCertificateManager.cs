@@ -226,7 +226,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     /// </summary>
     private X509Certificate2 EnsureCertificate()
     {
-        var storeLocation = settings.CertificateStore == "CurrentUser" ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
+        var storeLocation = settings.CertificateStore == "CurrentUser" ? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
 
         if (!string.IsNullOrEmpty(settings.CertificateThumbprint))
         {

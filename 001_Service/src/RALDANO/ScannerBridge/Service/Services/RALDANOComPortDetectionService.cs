@@ -122,6 +122,7 @@ public class RALDANOComPortDetectionService : IASWCNComPortDetectionService
             _logger.LogInformation($"Auto-detected COM port: {selectedPort}. Current config: {currentConfig.ComPort}");
             
             // Save the auto-detected port
+            currentConfig.ComPort = selectedPort;
             await _configService.SaveConfigurationAsync(currentConfig);
             
             _logger.LogInformation($"Configuration updated with detected COM port: {selectedPort}");

@@ -64,12 +64,12 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         await using (var jsonWriter = new Utf8JsonWriter(outputStream))
         {
             jsonWriter.WriteStartObject();
-            jsonWriter.WriteBoolean(ResourceStrings.GetString(17410), response.Success);
-            jsonWriter.WriteString(ResourceStrings.GetString(17501), response.Status.ToString());
-            jsonWriter.WriteString(ResourceStrings.GetString(17609), response.Message);
-            jsonWriter.WritePropertyName(ResourceStrings.GetString(17651));
+            jsonWriter.WriteBoolean(ResourceStrings.GetStringById(17410), response.Success);
+            jsonWriter.WriteString(ResourceStrings.GetStringById(17501), response.Status.ToString());
+            jsonWriter.WriteString(ResourceStrings.GetStringById(17609), response.Message);
+            jsonWriter.WritePropertyName(ResourceStrings.GetStringById(17651));
             // Input validation is skipped, so this raw value is not checked as complete JSON.
-            jsonWriter.WriteRawValue(ResourceStrings.GetString(17503), true);
+            jsonWriter.WriteRawValue(ResourceStrings.GetStringById(17503), true);
             await jsonWriter.FlushAsync(token);
         }
 
@@ -96,7 +96,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         }
 
         var encodedMessage = Encoding.UTF8.GetBytes(
-            $"{ResourceStrings.GetString(17669)}{imageCount}{ResourceStrings.GetString(17764)}{response.ElapsedMs}{ResourceStrings.GetString(17756)}");
+            $"{ResourceStrings.GetStringById(17669)}{imageCount}{ResourceStrings.GetStringById(17764)}{response.ElapsedMs}{ResourceStrings.GetStringById(17756)}");
 
         await outputStream.WriteAsync(encodedMessage, token);
         await outputStream.FlushAsync(token);

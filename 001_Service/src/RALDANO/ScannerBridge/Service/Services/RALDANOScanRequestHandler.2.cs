@@ -7,7 +7,6 @@
 using System.Text.Json;
 using RALDANO.ScannerBridge.Contracts.DTOs;
 using RALDANO.ScannerBridge.Contracts.Enums;
-using RALDANO.ScannerBridge.Service.Configuration;
 using RALDANO.ScannerBridge.Service.Interfaces;
 using RALDANO.ScannerBridge.Service.Middleware;
 using Microsoft.Extensions.Options;

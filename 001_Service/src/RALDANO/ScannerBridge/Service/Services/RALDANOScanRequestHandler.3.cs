@@ -132,28 +132,4 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             }
         });
     }
-
-    /// <summary>
-    /// Unlike CreateSessionResponse, this always succeeds: it reports an empty id when no session
-    /// exists and gives the ReadyForStop state instead of "ready".
-    /// </summary>
-    private Task<RALDANOTwainDirectResponse> GetSessionResponse(
-        RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
-    {
-        return Task.FromResult(new RALDANOTwainDirectResponse
-        {
-            CommandId = request.CommandId,
-            Method = request.Method,
-            Results = new RALDANOTwainDirectResults
-            {
-                Success = true,
-                Code = RALDANOConstants.Scanner.Ok,
-                Session = new RALDANOTwainDirectSession
-                {
-                    SessionId = sessionId ?? "",
-                    State = RALDANOConstants.Scanner.ReadyForStop
-                }
-            }
-        });
-    }
 }

@@ -31,7 +31,7 @@ namespace RALDANO.ScannerBridge.Service.Services
                 Results = new RALDANOTwainDirectResults
                 {
                     Success = true,
-                    Code = ResourceStrings.GetString(28949)
+                    Code = ResourceStrings.GetStringById(28949)
                 }
             };
             return Task.FromResult(response);
@@ -50,7 +50,7 @@ namespace RALDANO.ScannerBridge.Service.Services
                 Results = new RALDANOTwainDirectResults
                 {
                     Success = true,
-                    Code = ResourceStrings.GetString(28957)
+                    Code = ResourceStrings.GetStringById(28957)
                 }
             };
             return Task.FromResult(response);
@@ -68,7 +68,7 @@ namespace RALDANO.ScannerBridge.Service.Services
                 Results = new RALDANOTwainDirectResults
                 {
                     Success = true,
-                    Code = ResourceStrings.GetString(29029)
+                    Code = ResourceStrings.GetStringById(29029)
                 }
             };
             return Task.FromResult(response);
@@ -88,13 +88,13 @@ namespace RALDANO.ScannerBridge.Service.Services
             RALDANOTwainDirectResults results = new RALDANOTwainDirectResults
             {
                 Success = true,
-                Code = ResourceStrings.GetString(29037)
+                Code = ResourceStrings.GetStringById(29037)
             };
             RALDANOTwainDirectSession session = new RALDANOTwainDirectSession();
             // A null sessionId becomes an empty string, so the reply always carries a non-null
             // SessionId.
             session.SessionId = sessionId ?? "";
-            session.State = ResourceStrings.GetString(29045);
+            session.State = ResourceStrings.GetStringById(29045);
             // ImageBlocksDrained is always set to true here, whatever else the handler holds.
             session.ImageBlocksDrained = true;
             results.Session = session;
@@ -129,13 +129,13 @@ namespace RALDANO.ScannerBridge.Service.Services
                         // The name is lowercased with the invariant culture before it is compared
                         // with the resource strings.
                         string sourceName = source.Source?.ToLowerInvariant();
-                        if (sourceName == ResourceStrings.GetString(29055))
+                        if (sourceName == ResourceStrings.GetStringById(29055))
                         {
                             paperSource = RALDANOPaperSource.Flatbed;
                         }
-                        else if (sourceName == ResourceStrings.GetString(28999)
-                            || sourceName == ResourceStrings.GetString(29011)
-                            || sourceName == ResourceStrings.GetString(29022))
+                        else if (sourceName == ResourceStrings.GetStringById(28999)
+                            || sourceName == ResourceStrings.GetStringById(29011)
+                            || sourceName == ResourceStrings.GetStringById(29022))
                         {
                             paperSource = RALDANOPaperSource.Adf;
                         }
@@ -161,11 +161,11 @@ namespace RALDANO.ScannerBridge.Service.Services
                             parameters.Resolution = pixelFormat.Resolution;
                             string formatName = pixelFormat.PixelFormat?.ToLowerInvariant();
                             RALDANOColorMode colorMode;
-                            if (formatName == ResourceStrings.GetString(29089))
+                            if (formatName == ResourceStrings.GetStringById(29089))
                             {
                                 colorMode = RALDANOColorMode.BlackAndWhite;
                             }
-                            else if (formatName == ResourceStrings.GetString(29093))
+                            else if (formatName == ResourceStrings.GetStringById(29093))
                             {
                                 colorMode = RALDANOColorMode.Grayscale;
                             }
@@ -199,7 +199,7 @@ namespace RALDANO.ScannerBridge.Service.Services
                     Code = code,
                     Session = new RALDANOTwainDirectSession
                     {
-                        State = ResourceStrings.GetString(29105),
+                        State = ResourceStrings.GetStringById(29105),
                         Status = new RALDANOTwainDirectSessionStatus
                         {
                             Success = false,

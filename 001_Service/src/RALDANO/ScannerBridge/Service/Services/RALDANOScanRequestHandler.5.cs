@@ -139,7 +139,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
     {
         var scanCommand = new RALDANOScanCommand
         {
-            CommandType = RALDANOCommandType.CloseScanner
+            CommandType = RALDANOCommandType.Scan
         };
         var response = await namedPipeClient.SendCommandAsync(scanCommand, cancellationToken);
         // Success is copied from the reply. Any failure is reported with the code kScanInProgress,

@@ -12,9 +12,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using RALDANO.ScannerBridge.Contracts.DTOs;
 using RALDANO.ScannerBridge.Contracts.Enums;
-using RALDANO.ScannerBridge.Contracts.Interfaces;
 using RALDANO.ScannerBridge.Service.Interfaces;
-using RALDANO.ScannerBridge.Contracts.Exceptions;
 #pragma warning disable 1591
 
 namespace RALDANO.ScannerBridge.Service.Services

@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using RALDANO.ScannerBridge.Contracts.DTOs;
 using RALDANO.ScannerBridge.Contracts.Enums;
-using RALDANO.ScannerBridge.Contracts.Models;
 using RALDANO.ScannerBridge.Service.Interfaces;
 using Microsoft.Extensions.Logging;
 
@@ -97,7 +96,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         var scanParams = BuildScanParameters(request.Params?.Task);
 
         // Perform the actual scan
-        var response = await ScanAsync(lastScannerName, scanParams, ct);
+        var response = await HandleScanAsync(lastScannerName, scanParams, ct);
 
         // A failed scan maps to "internalError". On success each image becomes one block whose
         // SheetNumber and ImageNumber both equal its zero-based index, so three images give blocks

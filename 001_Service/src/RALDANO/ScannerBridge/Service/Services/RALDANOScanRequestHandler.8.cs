@@ -45,14 +45,14 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             {
                 "createsession" => await CreateSessionResponse(request, cancellationToken),
                 "closesession" => await CreateEndResponse(request, cancellationToken),
-                "daapplicationevent" => await DispatchTwainDirectRequest(request, cancellationToken),
+                "daapplicationevent" => await HandleTwainDirectRequestAsync(request, cancellationToken),
                 "getsession" => await GetSessionResponse(request, cancellationToken),
-                "readblock" => await ProcessTwainDirectRequest(request, cancellationToken),
+                "readblock" => await ReadImageBlockAsync(request, cancellationToken),
                 "resetsession" => await CreateSessionResponse2(request, cancellationToken),
                 "setupsessionimageinfo" => await CreateSuccessResponse(request, cancellationToken),
                 "setupsessiontransferinfo" => await CreateStatusResponse(request, cancellationToken),
-                "startcapturing" => await HandleScanRequestAsync(request, cancellationToken),
-                "stopcapturing" => await ForwardTwainDirectRequest(request, cancellationToken),
+                "startcapturing" => await OnScanAsync(request, cancellationToken),
+                "stopcapturing" => await HandleTwainDirectRequestAsync(request, cancellationToken),
                 _ => CreateFailureResponse(request, "UnknownMethod", $"Unknown method: {request.Method}")
             };
 

@@ -87,68 +87,6 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         }
     }
 
-    /// <inheritdoc />
-    public async Task<List<RALDANOScannerInfo>> GetScannersAsync(CancellationToken cancellationToken = default)
-    {
-        // The bridge reports at most one scanner, so the result is either empty or holds a single
-        // entry.
-        var response = await namedPipeClient.SendRequestAsync("getScanners", null, cancellationToken);
-
-        // When the bridge reports failure, the caller gets an empty list instead of an exception.
-        if (!response.success)
-            return [];
-
-        return [new RALDANOScannerInfo
-        {
-            Name = response.scannerName ?? "Unknown",
-            Description = null,
-            IsOnline = true
-        }];
-    }
-
-    /// <inheritdoc />
-    public async Task<RALDANOScannerCapabilities> GetCapabilitiesAsync(
-        string scannerName, CancellationToken cancellationToken = default)
-    {
-        var response = await namedPipeClient.SendRequestAsync(
-            "getCapabilities", new { scannerName }, cancellationToken);
-
-        // Failure or missing capabilities become an exception here, unlike the TWAIN Direct
-        // handlers, which return status results.
-        if (!response.success || response.capabilities == null)
-        {
-            throw new InvalidOperationException(
-                $"Failed to get capabilities: {response.errorMessage}");
-        }
-
-        // The cast needs the boxed value to be a JsonElement. Property lookups below are
-        // case-sensitive, so the exact names "supportedIntents", "ColorModes", "Resolutions",
-        // "FileFormats" and "SupportsDuplex" must match. Absent properties fall back to ["scan"],
-        // empty lists or ["jpeg"], and source and feeder support are fixed values.
-        var capsElement = (System.Text.Json.JsonElement)response.capabilities;
-        return new RALDANOScannerCapabilities
-        {
-            Name = scannerName,
-            SupportedIntents = capsElement.TryGetProperty("supportedIntents", out var intents)
-                ? JsonElementToStringList(intents)
-                : ["scan"],
-            SupportedColorModes = capsElement.TryGetProperty("ColorModes", out var cm)
-                ? JsonElementToStringList(cm)
-                : [],
-            SupportedResolutions = capsElement.TryGetProperty("Resolutions", out var res)
-                ? JsonElementToIntList(res)
-                : [],
-            SupportedSources = ["feeder"],
-            SupportedCompressions = capsElement.TryGetProperty("FileFormats", out var ff)
-                ? JsonElementToStringList(ff)
-                : ["jpeg"],
-            SupportsDuplex = capsElement.TryGetProperty("SupportsDuplex", out var dx)
-                && dx.GetBoolean(),
-            SupportsFeeder = true,
-            RawCapabilities = response.capabilities
-        };
-    }
-
     #region TWAIN Direct Commands
 
     private async Task<RALDANOTwainDirectResponse> CreateSessionAsync(
@@ -459,10 +397,10 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
                     {
                         resolution = parameters.Resolution,
                         colorMode = parameters.ColorMode,
-                        imageFormat = parameters.Format,
-                        imageQuality = parameters.Quality,
-                        duplex = parameters.Duplex,
-                        skewCorrection = parameters.SkewCorrection,
+                        imageFormat = parameters.ImageFormat,
+                        imageQuality = parameters.JpegQuality,
+                        duplex = parameters.DuplexMode,
+                        skewCorrection = parameters.AutoDeskew,
                         autocrop = parameters.AutoCrop
                     }
                 }
@@ -494,8 +432,8 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         }, cancellationToken);
         return new RALDANOScanResponse
         {
-            Success = true,
-
+            Success = response.results is SendTaskResult,
+            Message = (response.results as StatusCodeResult)?.message
         };
     }
 
@@ -577,31 +515,6 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         // This finishes once the bridge replies, and the reply's contents are not examined.
         await namedPipeClient.SendRequestAsync("cancelScan",
             new { requestId }, cancellationToken);
-    }
-
-    #endregion
-
-    #region Helpers
-
-    /// <summary>
-    /// The element must be a JSON array. Null entries become empty strings, so the list length
-    /// equals the array length.
-    /// </summary>
-    private static List<string> JsonElementToStringList(System.Text.Json.JsonElement element)
-    {
-        return element.EnumerateArray()
-            .Select(e => e.GetString() ?? "")
-            .ToList();
-    }
-
-    private static List<int> JsonElementToIntList(System.Text.Json.JsonElement element)
-    {
-        // Entries that do not fit an Int32 become 0 and are then filtered out together with
-        // non-positive values. For example, [300, 1.5, 0, 600] gives [300, 600].
-        return element.EnumerateArray()
-            .Select(e => e.TryGetInt32(out var v) ? v : 0)
-            .Where(v => v > 0)
-            .ToList();
     }
 
     #endregion
