@@ -1,7 +1,7 @@
 /*
  * Writes a scan's images to an HTTP output stream as a camel-cased JSON array, then reports a
- * summary response to the caller through a callback. The public method builds the response, hands
- * its image list to the streaming helper, and marks success only after streaming and flushing have
+ * summary response to the caller through a callback. The public method scans (open, scan, close), hands
+ * the reply's image list to the streaming helper, and marks success only after streaming and flushing have
  * finished.
  */
 using System.Text.Json;
@@ -24,12 +24,12 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         Action<RALDANOScanResponse> onResponse,
         CancellationToken cancellationToken)
     {
-        var response = new RALDANOScanResponse();
+        var response = await HandleScanAsync(sourceName, parameters, cancellationToken);
         var boundary = "ScannerBridgeBoundary";
 
         // The list must exist before streaming, because both the serializer and the summary
         // message read it.
-        response.Images = new List<RALDANOScannedImage>();
+        response.Images ??= new List<RALDANOScannedImage>();
         await StreamSimpleScanImagesToHttpAsync(sourceName, parameters, outputStream, response, boundary, cancellationToken);
 
         // Reached only if streaming completes; a cancellation or write failure throws first, so
