@@ -37,8 +37,9 @@ namespace RALDANO.ScannerBridge.Contracts.DTOs
         [JsonIgnore]
         public string? sessionId => RequestId;
 
-        /// <summary>The scanner status as a JSON element, or null when the reply has none.</summary>
+        /// <summary>The scanner status as a JSON element (camelCase names), or null when the reply has none.</summary>
         [JsonIgnore]
-        public object? status => ScannerStatus == null ? null : (object)JsonSerializer.SerializeToElement(ScannerStatus);
+        public object? status => ScannerStatus == null ? null
+            : (object)JsonSerializer.SerializeToElement(ScannerStatus, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
     }
 }

@@ -53,6 +53,6 @@ public class ContractWireTests
         Assert.Equal(names.Count, names.Distinct(StringComparer.OrdinalIgnoreCase).Count());
         Assert.DoesNotContain("isSuccess", names);
         Assert.DoesNotContain("errorMessage", names);
-        Assert.True(((JsonElement)readBack.status!).GetProperty("IsOnline").GetBoolean());
+        Assert.True(((JsonElement)readBack.status!).GetProperty("isOnline").GetBoolean());
     }
 }

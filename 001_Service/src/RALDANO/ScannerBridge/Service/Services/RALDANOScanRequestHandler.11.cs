@@ -54,7 +54,7 @@ namespace RALDANO.ScannerBridge.Service.Services {
                 w.WriteEndObject();
                 // The root object stays open here; its images value is completed by bytes written
                 // straight to the stream below, after this writer is flushed and disposed.
-                w.WritePropertyName(RALDANOTwainDirectActions.Images); w.WriteRawValue("", true);
+                w.WritePropertyName(RALDANOTwainDirectActions.Images); w.WriteRawValue("[", true);
                 await w.FlushAsync(cancellationToken);
             }
 
@@ -82,7 +82,7 @@ namespace RALDANO.ScannerBridge.Service.Services {
 
             // The closing bytes are written by hand because the header writer was disposed with
             // the root object still open.
-            await responseStream.WriteAsync("]}}"u8.ToArray(), cancellationToken);
+            await responseStream.WriteAsync("]}"u8.ToArray(), cancellationToken);
             await responseStream.FlushAsync(cancellationToken);
         }
     }
