@@ -5,4 +5,4 @@
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 apt-get update
-apt-get install -y --no-install-recommends mono-complete libgdiplus xvfb xauth libgtk-3-0 tesseract-ocr tesseract-ocr-eng
+apt-get install -y --no-install-recommends mono-complete libgdiplus xvfb xauth libgtk-3-0 tesseract-ocr tesseract-ocr-eng fonts-dejavu-core
