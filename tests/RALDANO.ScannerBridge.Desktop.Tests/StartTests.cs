@@ -79,7 +79,12 @@ public class StartTests
         Assert.Equal(600, bound.DefaultResolution);
     }
 
+    /// <summary>
+    /// Under Mono, Windows Forms loads GTK 2 and OpenCV's native library GTK 3, which cannot share a
+    /// process; tests that make controls run apart from the OpenCV tests (the README's second run).
+    /// </summary>
     [Fact]
+    [Trait("Category", "WinForms")]
     public async Task UiThreadRunsOnTheMarkedThreadOnly()
     {
         // Without a message loop here, a Windows Forms context on the test thread would hold later awaits.
