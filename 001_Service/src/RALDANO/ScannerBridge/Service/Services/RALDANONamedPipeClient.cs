@@ -295,13 +295,14 @@ public partial class RALDANONamedPipeClient : IASWCNNamedPipeClient, IDisposable
                         // Only frames under 1,000,000 bytes are tried as progress; larger ones go
                         // straight to response parsing.
                         var progress = await JsonSerializer.DeserializeAsync<RALDANOScanProgressEventArgs>(stream, _jsonOptions, cancellationToken);
-                        // Completed and Failed progress is not raised; that frame falls through
-                        // and is parsed again as the final response. continue leaves the using
-                        // block, so the buffer is disposed first.
+                        // Completed, Failed and Cancelled progress is not raised; that frame falls
+                        // through and is parsed again as the final response. continue leaves the
+                        // using block, so the buffer is disposed first.
                         if (progress is not null &&
                             progress.RequestId == requestId &&
                             progress.Status != RALDANOScanStatus.Completed &&
-                            progress.Status != RALDANOScanStatus.Failed)
+                            progress.Status != RALDANOScanStatus.Failed &&
+                            progress.Status != RALDANOScanStatus.Cancelled)
                         {
                             ScanProgressReceived?.Invoke(this, progress);
                             continue;
