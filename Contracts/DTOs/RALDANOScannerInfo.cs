@@ -9,7 +9,6 @@ namespace RALDANO.ScannerBridge.Contracts.DTOs
     {
         public string Id { get; set; } = string.Empty;
         public string Name { get; set; } = string.Empty;
-        public string? Description { get; set; }
         public string? Manufacturer { get; set; }
         public string? Model { get; set; }
         public bool IsOnline { get; set; }
@@ -23,11 +22,8 @@ namespace RALDANO.ScannerBridge.Contracts.DTOs
     public class RALDANOScannerCapabilities
     {
         public string? Name { get; set; }
-        public List<string> SupportedIntents { get; set; } = new List<string>();
         public List<string> SupportedColorModes { get; set; } = new List<string>();
         public List<int> SupportedResolutions { get; set; } = new List<int>();
-        public List<string> SupportedSources { get; set; } = new List<string>();
-        public List<string> SupportedCompressions { get; set; } = new List<string>();
         public List<string> SupportedPageSizes { get; set; } = new List<string>();
         public bool SupportsDuplex { get; set; }
         public bool SupportsFeeder { get; set; }
@@ -37,7 +33,6 @@ namespace RALDANO.ScannerBridge.Contracts.DTOs
         public bool SupportsAutoCrop { get; set; }
         public double MaxWidthInches { get; set; }
         public double MaxHeightInches { get; set; }
-        public object? RawCapabilities { get; set; }
     }
 
     public class RALDANOScannerStatus

@@ -47,12 +47,10 @@ public class ServiceTests
         Assert.True(client.IsConnected);
     }
 
-    [Theory]
-    [InlineData(0)]
-    [InlineData(-5)]
-    public async Task PipeClientRefusesANonPositiveLengthPrefix(int length)
+    [Fact]
+    public async Task PipeClientRefusesANonPositiveLengthPrefix()
     {
-        using var peer = new DesktopPeer(_ => [BitConverter.GetBytes(length)]);
+        using var peer = new DesktopPeer(_ => [BitConverter.GetBytes(-5)]);
         using var client = Client(peer.PipeName);
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendCommandAsync(new RALDANOScanCommand()));

@@ -61,8 +61,6 @@ public class RALDANOTwainService : IASWCNTwainService
             Name = sourceName,
             SupportedColorModes = new List<string> { nameof(RALDANOColorMode.Color), nameof(RALDANOColorMode.Grayscale), nameof(RALDANOColorMode.Bitonal) },
             SupportedResolutions = new List<int> { 150, 200, 300, 600 },
-            SupportedSources = new List<string> { "feeder" },
-            SupportedCompressions = new List<string> { "jpeg", "png", "tiff", "bmp" },
             SupportsFeeder = true
         });
 
