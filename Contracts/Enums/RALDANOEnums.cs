@@ -33,7 +33,7 @@ namespace RALDANO.ScannerBridge.Contracts.Enums
         SendDoubleFeedDetectReset = 17,
 
         Ping = Status,
-        GetStatus = Status,
+        GetStatus = Activate,
         GetScanners = GetSources,
         ListScanners = SelectSource,
         OpenScanner = OpenSource,
