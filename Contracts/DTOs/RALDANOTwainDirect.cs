@@ -71,6 +71,7 @@ namespace RALDANO.ScannerBridge.Contracts.DTOs
         public string? status { get; set; }
         public string? actionStatus { get; set; }
         public int imageBlockNum { get; set; }
+        public RALDANOScanParameters? sourceConfig { get; set; }
     }
 
     public class RequestFile

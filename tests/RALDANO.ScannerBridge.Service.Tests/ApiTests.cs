@@ -37,6 +37,7 @@ public class ApiTests
     [InlineData("POST", "/twaindirect/command", "{\"method\":\"createSession\",\"kind\":{\"twainDirect\":{\"scannerName\":\"Feeder A\"}}}", HttpStatusCode.OK, "\"clientUri\":\"sessions/")]
     [InlineData("POST", "/twaindirect/command", "{\"method\":\"createSession\",\"commandId\":\"c1\"}", HttpStatusCode.BadRequest, "scannerName required")]
     [InlineData("POST", "/twaindirect/command", "{\"method\":\"sendTask\",\"kind\":{\"twainDirect\":{\"sendTask\":{\"task\":{\"actionStatus\":\"\"}}}}}", HttpStatusCode.OK, "\"success\":true")]
+    [InlineData("POST", "/twaindirect/command", "{\"method\":\"sendTask\",\"kind\":{\"twainDirect\":{\"sendTask\":{\"task\":{\"actionStatus\":\"endAllJobs\"}}}}}", HttpStatusCode.OK, "\"device_state\":\"idle\"")]
     [InlineData("POST", "/twaindirect/command", "{\"method\":\"readImageBlock\"}", HttpStatusCode.NotImplemented, "Not Implemented")]
     [InlineData("POST", "/twaindirect/command", "{\"method\":\"nope\"}", HttpStatusCode.InternalServerError, "Unknown command")]
     [InlineData("POST", "/twaindirect/session", "{\"method\":\"getSession\"}", HttpStatusCode.OK, "\"state\":\"ready\"")]
@@ -73,6 +74,18 @@ public class ApiTests
         var commands = peer.Received.Where(c => c.CommandType != RALDANOCommandType.Status).ToList();
         Assert.Equal([RALDANOCommandType.OpenSource, RALDANOCommandType.Scan, RALDANOCommandType.CloseSource], commands.Select(c => c.CommandType));
         Assert.Equal(200, commands[1].Parameters!.Resolution);
+    }
+
+    [Fact]
+    public async Task AutoScanSendsItsParameters()
+    {
+        using var peer = DesktopPeer.LikeDesktop();
+        using var api = Api(peer);
+
+        var (status, _) = await Call(api, "POST", "/api/scan/auto", "{\"parameters\":{\"resolution\":150}}");
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(150, peer.Received.Single(c => c.CommandType == RALDANOCommandType.Scan).Parameters!.Resolution);
     }
 
     [Fact]
@@ -126,6 +139,35 @@ public class ApiTests
         Assert.Contains("\"state\":\"active\"", open.Body);
         Assert.Equal(HttpStatusCode.OK, scan.Status);
         Assert.Equal(2, JsonDocument.Parse(scan.Body).RootElement.GetProperty("results").GetProperty("imageBlocks").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task ActiveDeviceIsScannedAndScanDocumentScans()
+    {
+        using var peer = DesktopPeer.LikeDesktop();
+        using var api = Api(peer);
+
+        var active = await Call(api, "POST", "/twaindirect/active-device", "{\"method\":\"set\",\"params\":{\"sourceName\":\"Feeder A\"}}");
+        var scan = await Call(api, "POST", "/twaindirect/start-scan", "{\"method\":\"start\",\"params\":{}}");
+        var document = await Call(api, "POST", "/twaindirect/scan-document", "{\"method\":\"scan\"}");
+
+        Assert.Equal(HttpStatusCode.OK, active.Status);
+        Assert.Equal(HttpStatusCode.OK, scan.Status);
+        Assert.Equal(2, JsonDocument.Parse(scan.Body).RootElement.GetProperty("results").GetProperty("imageBlocks").GetArrayLength());
+        Assert.Contains("\"code\":\"ok\"", document.Body);
+        Assert.Equal(RALDANOCommandType.Scan, peer.Received.Last().CommandType);
+    }
+
+    [Fact]
+    public async Task StreamedScanEndsWhenThePipeFails()
+    {
+        using var peer = new DesktopPeer(_ => throw new IOException("desktop gone"));
+        using var api = Api(peer);
+
+        var call = Call(api, "POST", "/twaindirect/scan/stream", "{\"sessionId\":\"s\",\"kind\":{\"twainDirect\":{\"sendTask\":{\"task\":{}}}}}");
+
+        Assert.Same(call, await Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.Equal(HttpStatusCode.InternalServerError, (await call).Status);
     }
 
     [Theory]

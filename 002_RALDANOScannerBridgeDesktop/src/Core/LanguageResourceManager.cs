@@ -41,7 +41,7 @@ namespace RALDANO.ScannerBridge.Desktop.Core
                         Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("it-CH");
                         break;
                     case RALDANOLanguage.RM:
-                        Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("rm-DR");
+                        Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("rm-CH");
                         break;
                     // Any value outside the five named members, such as a cast integer, falls back
                     // to en-US.

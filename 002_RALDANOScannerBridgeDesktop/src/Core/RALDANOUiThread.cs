@@ -31,7 +31,17 @@ public static class RALDANOUiThread
             return true;
         }
 
-        // Before a handle exists, only the recorded thread can run the action directly.
+        // Before a handle exists, only the recorded thread can run the action directly; another
+        // thread's action is queued for when the handle is created.
+        if (!IsUiThread)
+        {
+            void RunOnHandle(object? sender, EventArgs e)
+            {
+                control.HandleCreated -= RunOnHandle;
+                control.BeginInvoke(action);
+            }
+            control.HandleCreated += RunOnHandle;
+        }
         return IsUiThread;
     }
 }

@@ -82,8 +82,10 @@ public partial class RALDANOMainForm : Form
         List<RALDANOScannedImage> scannedResults = new List<RALDANOScannedImage>();
         // Decided once, before any work. If scanner "A" is already open and "A" is scanned,
         // keepOpen is true and no open or close happens. Any other scanner gets its own open and
-        // close.
+        // close, and a scanner that the Open button had opened is opened again afterwards, since
+        // the service holds one source at a time.
         bool keepOpen = this.twainService.IsSourceOpen && this.selectedScannerId == info.Name;
+        string? openedScannerId = this.twainService.IsSourceOpen ? this.selectedScannerId : null;
         try
         {
             // The whole form stays disabled during the scan, and the finally block re-enables it
@@ -130,6 +132,8 @@ public partial class RALDANOMainForm : Form
         }
         finally
         {
+            if (!keepOpen && openedScannerId != null)
+                this.selectedScannerId = await this.twainService.OpenSourceAsync(openedScannerId) ? openedScannerId : null;
             this.Enabled = true;
         }
         // Runs after the form is re-enabled. Results are stored before the close, so a failing

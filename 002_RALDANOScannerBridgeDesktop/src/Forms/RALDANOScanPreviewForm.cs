@@ -58,9 +58,9 @@ public class RALDANOScanPreviewForm : Form
         var z = new ToolStripButton(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_FIT, null, (s, e) => RALDANO_Fit());
         z.DisplayStyle = ToolStripItemDisplayStyle.Text;
         // Gives this button a text-only look, like the other toolbar buttons.
-        var aa = new ToolStripButton("چپ چرخش", null, (s, e) => RALDANO_ActualSize());
+        var aa = new ToolStripButton("اندازه واقعی", null, (s, e) => RALDANO_ActualSize());
         aa.DisplayStyle = ToolStripItemDisplayStyle.Text;
-        var ab = new ToolStripButton("راست چرخش" + RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_ROTATE_LEFT, null, (s, e) => RALDANO_Rotate(-90));
+        var ab = new ToolStripButton(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_ROTATE_LEFT, null, (s, e) => RALDANO_Rotate(-90));
         ab.DisplayStyle = ToolStripItemDisplayStyle.Text;
         var ad = new ToolStripButton(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_ROTATE_RIGHT, null, (s, e) => RALDANO_Rotate(90));
         ad.DisplayStyle = ToolStripItemDisplayStyle.Text;
@@ -194,18 +194,20 @@ public class RALDANOScanPreviewForm : Form
         if (a < 0 || a >= nc.Count) return;
         nd = a;
         var x = nc[a];
+        string? loadError = null;
         
         try
         {
-            // Decoding comes before disposing the old picture, so a bad Base64 string leaves the
-            // previous page on screen.
+            // Decoding and loading come before disposing the old picture, so a page that does not
+            // load leaves the previous page on screen.
             var z = Convert.FromBase64String(x.Base64Data);
+            var loaded = RALDANO_CreateOptimizedImage(z);
             mt?.Image?.Dispose();
-            mt!.Image = RALDANO_CreateOptimizedImage(z);
+            mt!.Image = loaded;
         }
         catch (Exception y)
         {
-            if (nb != null) nb.Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.MSG_ERROR_LOADING_IMAGE + $": {y.Message}";
+            loadError = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.MSG_ERROR_LOADING_IMAGE + $": {y.Message}";
         }
         
         if (mv != null) mv.Text = $"صفحه {x.PageNumber} - {x.Width}×{x.Height} - {x.Resolution}DPI - {x.ColorMode} - {RALDANO_FormatSize(x.FileSizeBytes)}";
@@ -223,15 +225,18 @@ public class RALDANOScanPreviewForm : Form
             }
         }
         
-        // The status shows a 1-based position, for example index 2 of 5 shows as 3 of 5.
-        if (nb != null) nb.Text = $"{a + 1} از {nc.Count}";
+        // The status shows a load error, else a 1-based position, for example index 2 of 5 shows
+        // as 3 of 5.
+        if (nb != null) nb.Text = loadError ?? $"{a + 1} از {nc.Count}";
     }
     
     private void RALDANO_Zoom(double a)
     {
         // Does nothing when no image is loaded.
         if (mt?.Image == null) return;
-        mt.SizeMode = PictureBoxSizeMode.AutoSize;
+        // The box leaves Fill and AutoSize, which would override its size, and scales the picture.
+        mt.SizeMode = PictureBoxSizeMode.Zoom;
+        mt.Dock = DockStyle.None;
         // The two zoom factors are reciprocal (1.25 × 0.8 = 1), but the int casts truncate, so
         // repeated zooming can drift by a pixel.
         mt.Width = (int)(mt.Width * a);
@@ -339,8 +344,8 @@ public class RALDANOScanPreviewForm : Form
     }
     
     /// <summary>
-    /// The preview's current bitmap is disposed here, because PictureBox does not dispose an image
-    /// that was assigned to it.
+    /// The preview's current bitmap and the thumbnails are disposed here, because PictureBox does
+    /// not dispose an image that was assigned to it.
     /// </summary>
-    protected override void Dispose(bool disposing) { if (disposing) { mt?.Image?.Dispose(); } base.Dispose(disposing); }
+    protected override void Dispose(bool disposing) { if (disposing) { mt?.Image?.Dispose(); foreach (var t in mu?.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<PictureBox>()) ?? []) t.Image?.Dispose(); } base.Dispose(disposing); }
 }

@@ -451,15 +451,16 @@ public class RALDANOSettingsForm : Form
     /// <summary>
     /// Copies every control value into _settings, then serializes it. Any exception, from a cast,
     /// directory creation or the file write, is logged and shown in an error box rather than thrown
-    /// to the click handler.
+    /// to the click handler, which gets false.
     /// </summary>
-    private void SaveSettings()
+    private bool SaveSettings()
     {
         try
         {
             // General
             _settings.StartMinimized = _chkStartMinimized.Checked;
             _settings.StartWithWindows = _chkStartWithWindows.Checked;
+            SetStartWithWindows(_settings.StartWithWindows);
             _settings.ShowScanPreview = _chkShowPreview.Checked;
 
             // Scanner defaults
@@ -503,6 +504,7 @@ public class RALDANOSettingsForm : Form
             File.WriteAllText(configPath, json);
 
             _logger.LogInformation("Settings saved");
+            return true;
         }
         catch (Exception ex)
         {
@@ -511,6 +513,7 @@ public class RALDANOSettingsForm : Form
             _logger.LogError(ex, "Error saving settings");
             MessageBox.Show(LanguageResourceManager.MSG_SETTINGS_ERROR + " " + ex.Message, "Error",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return false;
         }
     }
 
@@ -612,8 +615,9 @@ public class RALDANOSettingsForm : Form
 
     private void OnApplyClick(object? sender, EventArgs e)
     {
-        // Saves without closing the dialog, then confirms with a message box.
-        SaveSettings();
+        // Saves without closing the dialog, then confirms a save that worked with a message box.
+        if (!SaveSettings())
+            return;
         MessageBox.Show(LanguageResourceManager.MSG_SETTINGS_APPLIED, LanguageResourceManager.LBL_SETTINGS,
             MessageBoxButtons.OK, MessageBoxIcon.Information);
     }

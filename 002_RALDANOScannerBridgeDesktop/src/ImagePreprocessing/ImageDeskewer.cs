@@ -152,7 +152,9 @@ public class ImageDeskewer
                 double num3 = Math.Sqrt(num * num + num2 * num2);
                 if (!(num3 < 30.0))
                 {
-                    double num4 = Math.Atan2(num2, num) * 180.0 / Math.PI;
+                    // Image rows grow downwards, so the y difference is negated: a line rising to
+                    // the right is a positive (counter-clockwise) tilt, as in the other detectors.
+                    double num4 = Math.Atan2(0.0 - num2, num) * 180.0 / Math.PI;
                     // Folds the angle into [-45, 45] so vertical strokes count like horizontal
                     // ones; 88 degrees becomes -2.
                     while (num4 > 45.0)

@@ -363,12 +363,13 @@ namespace RALDANO.ScannerBridge.Desktop.ImagePreprocessing
                 var roi = new Rect(
                     Math.Max(0, region.X - padding),
                     Math.Max(0, region.Y - padding),
-                    Math.Min(source.Width - region.X + padding, region.Width + padding * 2),
-                    Math.Min(source.Height - region.Y + padding, region.Height + padding * 2));
+                    Math.Min(source.Width - Math.Max(0, region.X - padding), region.Width + padding * 2),
+                    Math.Min(source.Height - Math.Max(0, region.Y - padding), region.Height + padding * 2));
 
                 // new Mat(source, roi) shares the source memory; Clone makes the result
                 // independent of the gray image the caller disposes.
-                return new Mat(source, roi).Clone();
+                using var view = new Mat(source, roi);
+                return view.Clone();
             }
             catch
             {

@@ -86,6 +86,7 @@ public class BarcodeDecodingService : IDisposable
     /// </summary>
     private static readonly ZXing.BarcodeFormat[] MaxiMatrixSet = new[]
     {
+        ZXing.BarcodeFormat.QR_CODE,
         ZXing.BarcodeFormat.MAXICODE,
         ZXing.BarcodeFormat.AZTEC,
         ZXing.BarcodeFormat.DATA_MATRIX,
@@ -360,6 +361,8 @@ public class BarcodeDecodingService : IDisposable
                     if (results.Count > before) break;
                 }
             }
+            // Variants after an early break were never decoded; Dispose is harmless on the others.
+            foreach (var m in pdf417Variants) m.Dispose();
             sw.Stop();
             LogStage(4, "PDF417", sw.ElapsedMilliseconds, idx,
                 pdf417Variants.Count, results.Count);
@@ -395,6 +398,8 @@ public class BarcodeDecodingService : IDisposable
                     if (results.Count > before) break;
                 }
             }
+            // Variants after an early break were never decoded; Dispose is harmless on the others.
+            foreach (var m in oneDVariants) m.Dispose();
             sw.Stop();
             LogStage(5, "1D", sw.ElapsedMilliseconds, idx,
                 oneDVariants.Count, results.Count);
@@ -429,6 +434,8 @@ public class BarcodeDecodingService : IDisposable
                     if (results.Count > before) break;
                 }
             }
+            // Variants after an early break were never decoded; Dispose is harmless on the others.
+            foreach (var m in qrVariants) m.Dispose();
             sw.Stop();
             LogStage(6, "QR", sw.ElapsedMilliseconds, idx,
                 qrVariants.Count, results.Count);

@@ -21,7 +21,7 @@ public interface IASWCNNamedPipeClient
 
     /// <summary>
     /// Sends the command named by <paramref name="commandName"/> (a RALDANOCommandType name or
-    /// alias); the payload's scannerName, requestId and key fill the command.
+    /// alias); the payload's scannerName, requestId, key and parameters fill the command.
     /// </summary>
     Task<RALDANOScanResponse> SendRequestAsync(string commandName, object? payload, CancellationToken cancellationToken = default);
 

@@ -1,10 +1,10 @@
 /*
  * Answers TWAIN Direct style requests in two steps. OnSetActiveDeviceAsync checks a named device
- * by sending a ListScanners command through namedPipeClient. OnScanAsync scans on the device named
- * in lastScannerName and packs the returned images into a response. Both copy the request's
- * CommandId and Method into their reply so the caller can match it to its request, and both send
- * early refusals through CreateFailureResponse with a code and a message. OnScanAsync refuses to
- * run while lastScannerName is null or empty.
+ * by sending a ListScanners command through namedPipeClient and, when found, records it in
+ * lastScannerName. OnScanAsync scans on the device named in lastScannerName and packs the returned
+ * images into a response. Both copy the request's CommandId and Method into their reply so the
+ * caller can match it to its request, and both send early refusals through CreateFailureResponse
+ * with a code and a message. OnScanAsync refuses to run while lastScannerName is null or empty.
  */
 using System;
 using System.Collections.Generic;
@@ -53,6 +53,8 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
 
         // The cancellation token is passed on, so cancelling the request also cancels the lookup.
         var response = await namedPipeClient.SendCommandAsync(getDevicesCommand, ct);
+        if (response.Success)
+            lastScannerName = sourceName;
 
         // The reply's success and its "success" or "internalError" code both come from the lookup
         // result. On failure the lookup's message is passed on, or a fixed text when that message

@@ -59,7 +59,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             // Logged only when the handler finishes without throwing. The stopwatch is read here,
             // before the finally block stops it.
             logger.LogInformation(
-                "Scan request completed in {ElapsedMs}ms",
+                "Scan request {Method} completed in {ElapsedMs}ms",
                 request.Method,
                 stopwatch.ElapsedMilliseconds);
 

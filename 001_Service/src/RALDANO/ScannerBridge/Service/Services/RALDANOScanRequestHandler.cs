@@ -174,9 +174,9 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
     {
         var taskJson = request.kind?.twainDirect?.sendTask?.task;
-        // A missing task, or any non-empty actionStatus, gets an immediate "startCapturing" device
-        // state without a pipe request.
-        if (taskJson == null || !string.IsNullOrEmpty(taskJson.actionStatus))
+        // A missing task, or any non-empty actionStatus but endAllJobs, gets an immediate
+        // "startCapturing" device state without a pipe request.
+        if (taskJson == null || (!string.IsNullOrEmpty(taskJson.actionStatus) && taskJson.actionStatus != "endAllJobs"))
         {
             return new RALDANOTwainDirectResponse
             {
@@ -218,7 +218,8 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             commandId = request.commandId,
             sessionId = request.sessionId,
             task = taskJson,
-            pipelineMode = isPipelineMode
+            pipelineMode = isPipelineMode,
+            parameters = taskJson.sourceConfig
         }, cancellationToken);
 
         return new RALDANOTwainDirectResponse
@@ -319,7 +320,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
     private async Task<RALDANOTwainDirectResponse> SendDoubleFeedDetectResetAsync(
         RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
     {
-        // The bridge's reply is not examined, and the result below reports success in every case.
+        // The result reports whether the bridge's reset succeeded.
         var response = await namedPipeClient.SendRequestAsync(
             "sendDoubleFeedDetectReset", null, cancellationToken);
 
@@ -328,7 +329,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             method = request.method,
             results = new SendDoubleFeedDetectResetResult
             {
-                success = true
+                success = response.success
             }
         };
     }
@@ -408,7 +409,8 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         };
 
         // This goes through the sendTask path with an empty actionStatus and the session id
-        // "direct", so the request passes the early returns and reaches executeScan.
+        // "direct", so the request passes the early returns and reaches executeScan, whose
+        // parameters are the task's sourceConfig.
         var response = await HandleTwainDirectRequestAsync(new RALDANOTwainDirectRequest
         {
             method = "sendTask",
@@ -424,7 +426,8 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
                             state = "capturing",
                             status = "success",
                             actionStatus = "",
-                            imageBlockNum = 0
+                            imageBlockNum = 0,
+                            sourceConfig = parameters
                         }
                     }
                 }
@@ -494,6 +497,9 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             // would wait indefinitely.
             channel.Writer.Complete();
         }, cancellationToken);
+        // A pipe request that fails before or inside the callback completes the channel with its
+        // error, so the loop below ends instead of waiting.
+        _ = pipeTask.ContinueWith(t => channel.Writer.TryComplete(t.Exception?.InnerException), TaskScheduler.Default);
 
         // Stream from channel to HTTP response
         await foreach (var chunk in channel.Reader.ReadAllAsync(cancellationToken))
