@@ -31,7 +31,6 @@ public class ApiTests
     [InlineData("GET", "/api/scanners/Feeder%20A/capabilities", null, HttpStatusCode.OK, "\"supportedResolutions\":[150,300]")]
     [InlineData("GET", "/api/scanners/Feeder%20A/status", null, HttpStatusCode.OK, "\"state\":\"Feeder A\"")]
     [InlineData("GET", "/api/status?key=abc", null, HttpStatusCode.OK, "\"state\":\"abc\"")]
-    [InlineData("POST", "/api/scan/auto", "{\"parameters\":{}}", HttpStatusCode.OK, "\"success\":true")]
     [InlineData("POST", "/api/scan/cancel", "{\"requestId\":\"r1\"}", HttpStatusCode.OK, "")]
     [InlineData("POST", "/api/scan/cancel", "{}", HttpStatusCode.BadRequest, "RequestId")]
     [InlineData("POST", "/twaindirect/command", "{\"method\":\"createSession\",\"kind\":{\"twainDirect\":{\"scannerName\":\"Feeder A\"}}}", HttpStatusCode.OK, "\"clientUri\":\"sessions/")]
@@ -82,9 +81,10 @@ public class ApiTests
         using var peer = DesktopPeer.LikeDesktop();
         using var api = Api(peer);
 
-        var (status, _) = await Call(api, "POST", "/api/scan/auto", "{\"parameters\":{\"resolution\":150}}");
+        var (status, body) = await Call(api, "POST", "/api/scan/auto", "{\"parameters\":{\"resolution\":150}}");
 
         Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("\"success\":true", body);
         Assert.Equal(150, peer.Received.Single(c => c.CommandType == RALDANOCommandType.Scan).Parameters!.Resolution);
     }
 

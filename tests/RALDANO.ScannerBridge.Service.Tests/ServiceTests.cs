@@ -72,6 +72,11 @@ public class ServiceTests
             Assert.Equal(valid.Thumbprint, chosen.Thumbprint);
             Assert.True(manager.IsCertificateValid());
 
+            // The configured store is the one searched by thumbprint.
+            var byThumbprint = new RALDANOCertificateManager(NullLogger<RALDANOCertificateManager>.Instance,
+                Options.Create(new AlmeLorSettings { CertificateStore = "CurrentUser", CertificateSubject = "CN=raldano-none", CertificateThumbprint = valid.Thumbprint }));
+            Assert.Equal(valid.Thumbprint, (await byThumbprint.EnsureCertificateExistsAsync()).Thumbprint);
+
             await manager.RemoveCertificateAsync();
             Assert.Null(manager.GetCertificateThumbprint());
             using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
