@@ -25,8 +25,8 @@ public partial class RALDANOMainForm : Form
 {
     /// <summary>
     /// On success, the selection, refresh and open controls are disabled so the open scanner cannot
-    /// change under later scans. On any failure, both cached fields are cleared and Open is
-    /// re-enabled.
+    /// change under later scans. On any failure, a source it opened is closed, both cached fields
+    /// are cleared and Open is re-enabled.
     /// </summary>
     private async Task OpenSelectedScannerAsync()
     {
@@ -67,6 +67,12 @@ public partial class RALDANOMainForm : Form
         }
         catch (Exception ex)
         {
+            // A source that opened before the failure is closed again, so nothing stays open
+            // behind the cleared fields; an error from this close is swallowed.
+            if (this.selectedScannerId != null)
+            {
+                try { await this.twainService.CloseSourceAsync(); } catch { }
+            }
             this.selectedScannerId = null;
             this.scannerCapabilities = null;
             this.AppendLog($"Failed to open scanner: {ex.Message}", Color.Red);
