@@ -84,25 +84,25 @@ internal sealed class DeflateTables
 			FixedLiteralCodes[i].Code = 48 + i;
 			FixedLiteralCodes[i].Length = 8;
 		}
-		for (int j = 144; j <= 255; j++)
+		for (int i = 144; i <= 255; i++)
 		{
-			FixedLiteralCodes[j].Code = 400 + j - 144;
-			FixedLiteralCodes[j].Length = 9;
+			FixedLiteralCodes[i].Code = 400 + i - 144;
+			FixedLiteralCodes[i].Length = 9;
 		}
-		for (int k = 256; k <= 279; k++)
+		for (int i = 256; i <= 279; i++)
 		{
-			FixedLiteralCodes[k].Code = k - 256;
-			FixedLiteralCodes[k].Length = 7;
+			FixedLiteralCodes[i].Code = i - 256;
+			FixedLiteralCodes[i].Length = 7;
 		}
-		for (int l = 280; l <= 287; l++)
+		for (int i = 280; i <= 287; i++)
 		{
-			FixedLiteralCodes[l].Code = 192 + l - 280;
-			FixedLiteralCodes[l].Length = 8;
+			FixedLiteralCodes[i].Code = 192 + i - 280;
+			FixedLiteralCodes[i].Length = 8;
 		}
-		for (int m = 0; m < 32; m++)
+		for (int i = 0; i < 32; i++)
 		{
-			FixedDistanceCodes[m].Code = m;
-			FixedDistanceCodes[m].Length = 5;
+			FixedDistanceCodes[i].Code = i;
+			FixedDistanceCodes[i].Length = 5;
 		}
 		// The trees read the finished arrays, so they are built last.
 		FixedTrees = BuildTrees(FixedLiteralCodes, FixedDistanceCodes);
@@ -132,9 +132,9 @@ internal sealed class DeflateTables
 		{
 			cost += literalCounts[i] * FixedLiteralCodes[i].Length;
 		}
-		for (int j = 0; j < distanceCounts.Length; j++)
+		for (int i = 0; i < distanceCounts.Length; i++)
 		{
-			cost += distanceCounts[j] * FixedDistanceCodes[j].Length;
+			cost += distanceCounts[i] * FixedDistanceCodes[i].Length;
 		}
 		return cost;
 	}
@@ -143,7 +143,7 @@ internal sealed class DeflateTables
 	/// Turns per-symbol bit lengths into canonical codes; length 0 marks an unused symbol, which
 	/// keeps code 0.
 	/// </summary>
-	internal static HuffmanCode[] BuildNodes(int[] lengths)
+	internal static HuffmanCode[] BuildCodes(int[] lengths)
 	{
 		HuffmanCode[] codes = new HuffmanCode[lengths.Length];
 		for (int i = 0; i < lengths.Length; i++)
@@ -170,26 +170,26 @@ internal sealed class DeflateTables
 			}
 		}
 		int[] lengthCounts = new int[maxLength + 1];
-		for (int j = 0; j < codes.Length; j++)
+		for (int i = 0; i < codes.Length; i++)
 		{
-			lengthCounts[codes[j].Length]++;
+			lengthCounts[codes[i].Length]++;
 		}
 		int[] nextCode = new int[maxLength + 1];
 		int code = 0;
 		// Unused symbols were counted at length 0; clearing that count keeps them from shifting
 		// the first real code.
 		lengthCounts[0] = 0;
-		for (int k = 1; k <= maxLength; k++)
+		for (int bits = 1; bits <= maxLength; bits++)
 		{
-			code = code + lengthCounts[k - 1] << 1;
-			nextCode[k] = code;
+			code = (code + lengthCounts[bits - 1]) << 1;
+			nextCode[bits] = code;
 		}
-		for (int l = 0; l < codes.Length; l++)
+		for (int i = 0; i < codes.Length; i++)
 		{
-			int length = codes[l].Length;
+			int length = codes[i].Length;
 			if (length != 0)
 			{
-				codes[l].Code = nextCode[length];
+				codes[i].Code = nextCode[length];
 				nextCode[length]++;
 			}
 		}
@@ -216,10 +216,7 @@ internal sealed class DeflateTables
 		{
 			if (codes[i].Length > 0)
 			{
-				SymbolEntry item = default(SymbolEntry);
-				item.Symbol = (ushort)i;
-				item.Code = codes[i];
-				entries[count++] = item;
+				entries[count++] = new SymbolEntry { Symbol = (ushort)i, Code = codes[i] };
 			}
 		}
 		return BuildSubtree(entries, count, 0, 0);
@@ -235,7 +232,6 @@ internal sealed class DeflateTables
 		SymbolEntry[] zeros = new SymbolEntry[count];
 		SymbolEntry[] ones = new SymbolEntry[count];
 		HuffmanNode node = new HuffmanNode();
-		node.IsLeaf = false;
 		int oneCount = 0;
 		int zeroCount = 0;
 		for (int i = 0; i < count; i++)
@@ -283,7 +279,7 @@ internal sealed class DeflateTables
 	/// between two bases, the complement of the insertion point minus one picks the lower base.
 	/// Example: 14 lies between 13 and 15, giving index 9, symbol 266, and extra value 1 in 1 bit.
 	/// </summary>
-	internal static void DecodeLength(int length, out int symbol, out int extraValue, out int extraBits)
+	internal static void GetLengthSymbol(int length, out int symbol, out int extraValue, out int extraBits)
 	{
 		int index = Array.BinarySearch(LengthBase, length);
 		if (index < 0)
@@ -299,7 +295,7 @@ internal sealed class DeflateTables
 	/// Does the same search over distances 1–32768: distance 6 falls between 5 and 7, giving symbol
 	/// 4 and extra value 1 in 1 bit.
 	/// </summary>
-	internal static void DecodeDistance(int distance, out int symbol, out int extraValue, out int extraBits)
+	internal static void GetDistanceSymbol(int distance, out int symbol, out int extraValue, out int extraBits)
 	{
 		int index = Array.BinarySearch(DistanceBase, distance);
 		if (index < 0)
@@ -348,15 +344,13 @@ internal sealed class DeflateTables
 		{
 			if (lengths[offset + position] == 0)
 			{
-				bool continueRun;
 				int runLength = 0;
 				do
 				{
 					runLength++;
-					// Zero runs stop at 138, the most that symbol 18 can express.
-					continueRun = position + runLength < count && runLength < 138 && lengths[offset + position + runLength] == 0;
 				}
-				while (continueRun);
+				// Zero runs stop at 138, the most that symbol 18 can express.
+				while (position + runLength < count && runLength < 138 && lengths[offset + position + runLength] == 0);
 				// Runs of one or two zeros are written as plain zeros.
 				if (runLength < 3)
 				{
@@ -424,17 +418,18 @@ internal sealed class DeflateTables
 			// Sorts frequencies ascending and moves the symbol indices along with them, so order
 			// maps each sorted position back to its symbol.
 			Array.Sort(sorted, order);
-			int zeroCount;
-			for (zeroCount = 0; zeroCount < sorted.Length && sorted[zeroCount] == 0; zeroCount++)
+			int zeroCount = 0;
+			while (zeroCount < sorted.Length && sorted[zeroCount] == 0)
 			{
+				zeroCount++;
 			}
 			int[] nonZero = new int[sorted.Length - zeroCount];
 			Array.Copy(sorted, zeroCount, nonZero, 0, nonZero.Length);
-			int[] lengths = ((nonZero.Length == 0) ? new int[0] : ((nonZero.Length == 1) ? new int[1] { 1 } : PackageMerge(nonZero, maxLength)));
+			int[] lengths = nonZero.Length == 0 ? new int[0] : nonZero.Length == 1 ? new int[] { 1 } : PackageMerge(nonZero, maxLength);
 			int[] result = new int[frequencies.Length];
-			for (int k = 0; k < lengths.Length; k++)
+			for (int i = 0; i < lengths.Length; i++)
 			{
-				result[order[k + zeroCount]] = lengths[k];
+				result[order[i + zeroCount]] = lengths[i];
 			}
 			return result;
 		}
@@ -475,12 +470,12 @@ internal sealed class DeflateTables
 				int[] items = levels[level];
 				int packageCount = 0;
 				int weightIndex = 0;
-				for (int l = 0; l < active * 2; l++)
+				for (int i = 0; i < active * 2; i++)
 				{
 					// Items are matched to weights by value; Merge puts a weight before an equal
 					// package, so equal weights are used up before a package of that value is
 					// reached.
-					if (weightIndex < weights.Length && weights[weightIndex] == items[l])
+					if (weightIndex < weights.Length && weights[weightIndex] == items[i])
 					{
 						lengths[weightIndex]++;
 						weightIndex++;
