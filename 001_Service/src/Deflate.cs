@@ -1,8 +1,8 @@
 /*
  * Builds the Deflate (RFC 1951) Huffman tables in the static constructor: the fixed literal/length
  * and distance codes, the length and distance base and extra-bit tables, and the fixed decoding
- * trees. Throughout, a HuffmanEntry keeps a code's bit count in Symbol and the code bits
- * themselves in Length. CodeBuilder's package-merge turns frequencies into code lengths.
+ * trees. Throughout, a HuffmanEntry keeps a code's bit count in Length and the code bits
+ * themselves in Code. CodeBuilder's package-merge turns frequencies into code lengths.
  * AssignCodes turns those lengths into canonical codes, and BuildTree turns the coded entries into
  * a bitwise tree. RunLengthEncode compresses a code-length list into the code-length alphabet, and
  * GetRepeatExtraBits gives the extra-bit widths of its repeat symbols.
@@ -78,37 +78,37 @@ internal sealed class Deflate
             DistanceExtraBits[index] = distanceExtra;
         }
 
-        // Length stores the code value and Symbol its bit count: symbol 0 gets the 8-bit code 48,
+        // Code stores the code value and Length its bit count: symbol 0 gets the 8-bit code 48,
         // and symbol 144 gets the 9-bit code 400.
         for (var index = 0; index <= 143; index++)
         {
-            FixedLiteralTable[index].Length = 48 + index;
-            FixedLiteralTable[index].Symbol = 8;
+            FixedLiteralTable[index].Code = 48 + index;
+            FixedLiteralTable[index].Length = 8;
         }
 
         for (var index = 144; index <= 255; index++)
         {
-            FixedLiteralTable[index].Length = 400 + index - 144;
-            FixedLiteralTable[index].Symbol = 9;
+            FixedLiteralTable[index].Code = 400 + index - 144;
+            FixedLiteralTable[index].Length = 9;
         }
 
         for (var index = 256; index <= 279; index++)
         {
-            FixedLiteralTable[index].Length = index - 256;
-            FixedLiteralTable[index].Symbol = 7;
+            FixedLiteralTable[index].Code = index - 256;
+            FixedLiteralTable[index].Length = 7;
         }
 
         for (var index = 280; index <= 287; index++)
         {
-            FixedLiteralTable[index].Length = 192 + index - 280;
-            FixedLiteralTable[index].Symbol = 8;
+            FixedLiteralTable[index].Code = 192 + index - 280;
+            FixedLiteralTable[index].Length = 8;
         }
 
         // All 32 distance symbols use 5-bit codes equal to their index.
         for (var index = 0; index <= 31; index++)
         {
-            FixedDistanceTable[index].Length = index;
-            FixedDistanceTable[index].Symbol = 5;
+            FixedDistanceTable[index].Code = index;
+            FixedDistanceTable[index].Length = 5;
         }
 
         // This must run after both fixed tables are filled, since BuildTree reads their codes and
@@ -140,26 +140,26 @@ internal sealed class Deflate
         var cost = 0;
         for (var index = 0; index < literalCounts.Length; index++)
         {
-            cost += literalCounts[index] * FixedLiteralTable[index].Symbol;
+            cost += literalCounts[index] * FixedLiteralTable[index].Length;
         }
 
         for (var index = 0; index < distanceCounts.Length; index++)
         {
-            cost += distanceCounts[index] * FixedDistanceTable[index].Symbol;
+            cost += distanceCounts[index] * FixedDistanceTable[index].Length;
         }
 
         return cost;
     }
 
     /// <summary>
-    /// Copies each code length into Symbol, then assigns canonical codes into Length.
+    /// Copies each code length into Length, then assigns canonical codes into Code.
     /// </summary>
     internal static HuffmanEntry[] CreateEntries(int[] codeLengths)
     {
         var entries = new HuffmanEntry[codeLengths.Length];
         for (var index = 0; index < codeLengths.Length; index++)
         {
-            entries[index].Symbol = codeLengths[index];
+            entries[index].Length = codeLengths[index];
         }
 
         AssignCodes(entries);
@@ -173,19 +173,19 @@ internal sealed class Deflate
     /// </summary>
     internal static void AssignCodes(HuffmanEntry[] entries)
     {
-        var maxLength = entries[0].Symbol;
+        var maxLength = entries[0].Length;
         for (var index = 1; index < entries.Length; index++)
         {
-            if (maxLength < entries[index].Symbol)
+            if (maxLength < entries[index].Length)
             {
-                maxLength = entries[index].Symbol;
+                maxLength = entries[index].Length;
             }
         }
 
         var lengthCounts = new int[maxLength + 1];
         for (var index = 0; index < entries.Length; index++)
         {
-            lengthCounts[entries[index].Symbol]++;
+            lengthCounts[entries[index].Length]++;
         }
 
         var nextCodes = new int[maxLength + 1];
@@ -203,10 +203,10 @@ internal sealed class Deflate
 
         for (var index = 0; index < entries.Length; index++)
         {
-            var length = entries[index].Symbol;
+            var length = entries[index].Length;
             if (length != 0)
             {
-                entries[index].Length = nextCodes[length];
+                entries[index].Code = nextCodes[length];
                 nextCodes[length]++;
             }
         }
@@ -223,7 +223,7 @@ internal sealed class Deflate
 
     /// <summary>
     /// Collects only symbols with a nonzero bit count, storing each one's index in the ushort
-    /// Length field. It then builds from the root with an empty prefix.
+    /// Symbol field. It then builds from the root with an empty prefix.
     /// </summary>
     internal static TreeNode BuildTree(HuffmanEntry[] entries)
     {
@@ -231,12 +231,9 @@ internal sealed class Deflate
         var count = 0;
         for (var index = 0; index < entries.Length; index++)
         {
-            if (entries[index].Symbol > 0)
+            if (entries[index].Length > 0)
             {
-                var symbol = default(SymbolEntry);
-                symbol.Node = entries[index];
-                symbol.Length = (ushort)index;
-                symbols[count++] = symbol;
+                symbols[count++] = new SymbolEntry { Entry = entries[index], Symbol = (ushort)index };
             }
         }
 
@@ -254,24 +251,23 @@ internal sealed class Deflate
         var zeroBranch = new SymbolEntry[count];
         var oneBranch = new SymbolEntry[count];
         var node = new TreeNode();
-        node.IsLeaf = false;
         var oneCount = 0;
         var zeroCount = 0;
 
         for (var index = 0; index < count; index++)
         {
             var symbol = symbols[index];
-            if (symbol.Node.Symbol == depth && symbol.Node.Length == prefix)
+            if (symbol.Entry.Length == depth && symbol.Entry.Code == prefix)
             {
                 node.IsLeaf = true;
-                node.Symbol = symbol.Length;
+                node.Symbol = symbol.Symbol;
                 continue;
             }
 
             // The shift brings bit number depth, counted from the code's most significant bit,
             // down to bit 0. For the 3-bit code 110 at depth 1, the shift is 1 and the tested bit
             // is 1.
-            if (((symbol.Node.Length >> (symbol.Node.Symbol - depth - 1)) & 1) != 0)
+            if (((symbol.Entry.Code >> (symbol.Entry.Length - depth - 1)) & 1) != 0)
             {
                 oneBranch[oneCount++] = symbol;
             }
@@ -599,12 +595,11 @@ internal sealed class Deflate
     }
 
     /// <summary>
-    /// Pairs a coded entry with the symbol index it decodes to; Length here holds that index, not a
-    /// code.
+    /// Pairs a coded entry with the symbol index it decodes to.
     /// </summary>
     private struct SymbolEntry
     {
-        internal HuffmanEntry Node;
-        internal ushort Length;
+        internal HuffmanEntry Entry;
+        internal ushort Symbol;
     }
 }
