@@ -1,6 +1,6 @@
 /*
  * Names and codes the scan request handler uses: request values it matches (lowercase), reply
- * codes, HTTP status codes and TWAIN Direct field names.
+ * codes and TWAIN Direct field names.
  */
 namespace RALDANO.ScannerBridge.Service;
 
@@ -25,14 +25,6 @@ public static class RALDANOConstants
         public const string Ok = "OK";
         public const string ErrNoSession = "No session is open.";
         public const string ReadyForStop = "readyForStop";
-    }
-}
-
-public static class RALDANOAppConst
-{
-    public enum HttpStatusCodes
-    {
-        InternalServerError = 500
     }
 }
 

@@ -82,7 +82,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
                 return Task.FromResult(new RALDANOTwainDirectResponse
                 {
                     method = request.method,
-                    results = new StatusCodeResult(500, false, false, "Unknown command", 99, request.commandId)
+                    results = new StatusCodeResult((int)HttpStatusCode.InternalServerError, false, false, "Unknown command", 99, request.commandId)
                 });
         }
     }
@@ -99,7 +99,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             return new RALDANOTwainDirectResponse
             {
                 method = request.method,
-                results = new StatusCodeResult(400, false, false,
+                results = new StatusCodeResult((int)HttpStatusCode.BadRequest, false, false,
                     "scannerName required", -1, request.commandId)
             };
         }
@@ -125,7 +125,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             {
                 method = request.method,
                 results = new StatusCodeResult(
-                    ((int)RALDANOAppConst.HttpStatusCodes.InternalServerError), false, false, response.errorMessage, 1, request.commandId)
+                    (int)HttpStatusCode.InternalServerError, false, false, response.errorMessage, 1, request.commandId)
             };
         }
 
@@ -164,9 +164,9 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         {
             method = request.method,
             results = response.success
-                ? new StatusCodeResult(((int)HttpStatusCode.OK), true, false, null, null, request.commandId)
+                ? new StatusCodeResult((int)HttpStatusCode.OK, true, false, null, null, request.commandId)
                 : new StatusCodeResult(
-                    ((int)RALDANOAppConst.HttpStatusCodes.InternalServerError), false, false, response.errorMessage, 1, request.commandId)
+                    (int)HttpStatusCode.InternalServerError, false, false, response.errorMessage, 1, request.commandId)
         };
     }
 
@@ -182,7 +182,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             {
                 method = request.method,
                 results = new DeviceStateResult(
-                    ((int)HttpStatusCode.OK),
+                    (int)HttpStatusCode.OK,
                     true,
                     false,
                     "startCapturing",
@@ -198,11 +198,11 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             {
                 method = request.method,
                 results = new DeviceStateResult(
-                    ((int)HttpStatusCode.OK),
+                    (int)HttpStatusCode.OK,
                     true,
                     false,
-                    device_state: "idle",
-                    (string?)null,
+                    "idle",
+                    null,
                     request.commandId
                 )
             };
@@ -228,7 +228,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             results = response.success
                 ? new SendTaskResult()
                 : new StatusCodeResult(
-                    ((int)RALDANOAppConst.HttpStatusCodes.InternalServerError), false, false, response.errorMessage, 1, request.commandId)
+                    (int)HttpStatusCode.InternalServerError, false, false, response.errorMessage, 1, request.commandId)
         };
     }
 
@@ -239,7 +239,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         return new RALDANOTwainDirectResponse
         {
             method = request.method,
-            results = new StatusCodeResult(501, false, false, "Not Implemented for Http version")
+            results = new StatusCodeResult((int)HttpStatusCode.NotImplemented, false, false, "Not Implemented for Http version")
         };
     }
 
@@ -290,7 +290,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             {
                 method = request.method,
                 results = new StatusCodeResult(
-                    ((int)RALDANOAppConst.HttpStatusCodes.InternalServerError), false, false, response.errorMessage, 1, request.commandId)
+                    (int)HttpStatusCode.InternalServerError, false, false, response.errorMessage, 1, request.commandId)
             };
         }
 
@@ -299,9 +299,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         return new RALDANOTwainDirectResponse
         {
             method = request.method,
-            results = new ReadMetadataResult
-            {
-            }
+            results = new ReadMetadataResult()
         };
     }
 
@@ -313,7 +311,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
         return new RALDANOTwainDirectResponse
         {
             method = request.method,
-            results = new StatusCodeResult(501, false, false, "Error RALDANO 0x46", 70, request.commandId),
+            results = new StatusCodeResult((int)HttpStatusCode.NotImplemented, false, false, "Error RALDANO 0x46", 70, request.commandId),
         };
     }
 
@@ -351,7 +349,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
             results = response.success
                 ? response.status
                 : new StatusCodeResult(
-                    ((int)RALDANOAppConst.HttpStatusCodes.InternalServerError), false, false, response.errorMessage, 1, request.commandId)
+                    (int)HttpStatusCode.InternalServerError, false, false, response.errorMessage, 1, request.commandId)
         };
     }
 
