@@ -47,8 +47,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     {
         // Store access is synchronous, so the search runs on a thread pool thread; an
         // InvalidOperationException from EnsureCertificate surfaces through the awaited task.
-        var certificate = await Task.Run(EnsureCertificate).ConfigureAwait(false);
-        return certificate;
+        return await Task.Run(EnsureCertificate).ConfigureAwait(false);
     }
     
     /// <summary>
@@ -58,8 +57,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     {
         // Dates are rechecked at call time, so a certificate chosen earlier turns invalid once it
         // comes within a day of NotAfter.
-        var isValid = IsValidCertificate(temporaryCertificate);
-        return isValid;
+        return IsValidCertificate(temporaryCertificate);
     }
     
     /// <summary>
@@ -67,8 +65,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     /// </summary>
     public string? GetCertificateThumbprint()
     {
-        var thumbPrint = temporaryCertificate?.Thumbprint;
-        return thumbPrint;
+        return temporaryCertificate?.Thumbprint;
     }
 
     /// <summary>
@@ -78,8 +75,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     {
         // The task completes without error when no certificate was chosen, and faults when removal
         // from CurrentUser fails.
-        var runTask = Task.Run(RemoveCertificate);
-        return runTask;
+        return Task.Run(RemoveCertificate);
     }
     
     /// <summary>
@@ -89,11 +85,11 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     {
         try
         {
-            using var certificates = new X509Store(StoreName.My, storeLocation);
-            certificates.Open(OpenFlags.ReadOnly);
+            using var store = new X509Store(StoreName.My, storeLocation);
+            store.Open(OpenFlags.ReadOnly);
             // validOnly is false, so no chain or trust check is made; this class checks only dates
             // and the private key.
-            var found = certificates.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false); 
+            var found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false); 
 
             // Ищем сертификат с закрытым ключом
             if (found.Count <= 0)
@@ -130,12 +126,12 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
         
         try
         {
-            using var certificates = new X509Store(StoreName.My, storeLocation);
+            using var store = new X509Store(StoreName.My, storeLocation);
             
-            certificates.Open(OpenFlags.ReadOnly);
+            store.Open(OpenFlags.ReadOnly);
             
             // Ищем по полному Subject (включая CN=, OU=, O=, etc.)
-            found = certificates.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, subject, false);
+            found = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, subject, false);
             
             // When no distinguished name matches exactly, every "CN=" is stripped and a subject
             // name search is made, for example "CN=localhost" becomes "localhost"; this search
@@ -143,7 +139,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
             if (found.Count <= 0)
             {
                 // Если не нашли по полному Subject, пробуем по Subject Name (CN значению)
-                found = certificates.Certificates.Find(X509FindType.FindBySubjectName, subject.Replace("CN=", ""), false);
+                found = store.Certificates.Find(X509FindType.FindBySubjectName, subject.Replace("CN=", ""), false);
             }
             
             // Candidates with a private key are tried latest expiry first, and the first one that
@@ -153,7 +149,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
 
             // Matches existed but none was usable; the warning separates this case from an empty
             // search, which returns null without logging.
-            if ((certificate == null) && (found.Count > 0))
+            if (certificate == null && found.Count > 0)
             {
                 logger.LogWarning(GARSAVODiagnosticsCatalog.Certificate0004, storeLocation);
                 return null;
@@ -173,15 +169,15 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
     /// </summary>
     private void RemoveCertificateFromStore(string thumbprint, StoreLocation storeLocation)
     {
-        using var certificates = new X509Store(StoreName.My, storeLocation);
-        certificates.Open(OpenFlags.ReadWrite);
-        var found = certificates.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+        using var store = new X509Store(StoreName.My, storeLocation);
+        store.Open(OpenFlags.ReadWrite);
+        var found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
 
         foreach (var certificate in found)
         {
             // Every certificate with this thumbprint is removed, so duplicates in the same store
             // are removed too.
-            certificates.Remove(certificate);
+            store.Remove(certificate);
             logger.LogInformation("Certificate {Thumbprint} removed from store {StoreLocation}", thumbprint, storeLocation);
         }
     }
@@ -234,7 +230,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
             // by subject instead of stopping.
             var found = FindExistingCertificate(settings.CertificateThumbprint!, storeLocation);
             
-            if ((found != null) && IsValidCertificate(found))
+            if (found != null && IsValidCertificate(found))
             {
                 logger.LogInformation(GARSAVODiagnosticsCatalog.Certificate0014, settings.CertificateThumbprint, found.NotAfter);
                 temporaryCertificate = found;
@@ -243,7 +239,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
         }
 
         var existingCertificate = FindExistingCertificateWithSubject(settings.CertificateSubject, storeLocation);
-        if ((existingCertificate != null) && IsValidCertificate(existingCertificate))
+        if (existingCertificate != null && IsValidCertificate(existingCertificate))
         {
             logger.LogInformation(GARSAVODiagnosticsCatalog.Certificate0015, existingCertificate.Subject, existingCertificate.NotAfter);
             temporaryCertificate = existingCertificate;
@@ -255,7 +251,7 @@ public class RALDANOCertificateManager : IASWCNCertificateManager
         if (storeLocation == StoreLocation.LocalMachine)
         {
             existingCertificate = FindExistingCertificateWithSubject(settings.CertificateSubject, StoreLocation.CurrentUser);
-            if ((existingCertificate != null) && IsValidCertificate(existingCertificate))
+            if (existingCertificate != null && IsValidCertificate(existingCertificate))
             {
                 logger.LogInformation(GARSAVODiagnosticsCatalog.Certificate0016, existingCertificate.Subject);
                 temporaryCertificate = existingCertificate;

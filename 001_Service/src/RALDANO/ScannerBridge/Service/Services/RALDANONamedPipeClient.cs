@@ -241,7 +241,7 @@ public partial class RALDANONamedPipeClient : IASWCNNamedPipeClient, IDisposable
                 // new one is created.
                 throw new InvalidOperationException("Desktop app not responding");
             }
-            catch (System.IO.IOException ioEx)
+            catch (IOException ioEx)
             {
                 _isConnected = false;
                 _logger.LogError(ioEx, "[INIT] ✗ IOException during connection");
@@ -437,7 +437,7 @@ public partial class RALDANONamedPipeClient : IASWCNNamedPipeClient, IDisposable
             _logger.LogDebug("Buffered and parsing metadata JSON ({Mb:F2} MiB)",
                 chunkSize / 1024.0 / 1024.0);
 
-            var image = await System.Text.Json.JsonSerializer.DeserializeAsync<RALDANOScannedImage>(stream, _jsonOptions, cancellationToken);
+            var image = await JsonSerializer.DeserializeAsync<RALDANOScannedImage>(stream, _jsonOptions, cancellationToken);
 
             return image ?? throw new InvalidOperationException("JSON deserialization returned null");
         }

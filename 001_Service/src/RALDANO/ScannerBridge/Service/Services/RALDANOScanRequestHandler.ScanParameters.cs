@@ -29,7 +29,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
     {
         // Params may be null, so each read goes through p?. and then its fallback.
         var p = request.Params;
-        var parameters = new RALDANOScanParameters
+        return new RALDANOScanParameters
         {
             Resolution = p?.Resolution ?? 300,
             ColorMode = p?.ColorMode?.ToLowerInvariant() switch
@@ -80,8 +80,6 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
                 _ => RALDANOTransferMode.File
             },
         };
-
-        return parameters;
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public partial class RALDANOScanRequestHandler : IASWCNScanRequestHandler
                 "daapplicationevent" => await HandleTwainDirectRequestAsync(request, cancellationToken),
                 "getsession" => await GetSessionResponse(request, cancellationToken),
                 "readblock" => await ReadImageBlockAsync(request, cancellationToken),
-                "resetsession" => await CreateSessionResponse2(request, cancellationToken),
+                "resetsession" => await CreateResetSessionResponse(request, cancellationToken),
                 "setupsessionimageinfo" => await CreateSuccessResponse(request, cancellationToken),
                 "setupsessiontransferinfo" => await CreateStatusResponse(request, cancellationToken),
                 "startcapturing" => await OnScanAsync(request, cancellationToken),

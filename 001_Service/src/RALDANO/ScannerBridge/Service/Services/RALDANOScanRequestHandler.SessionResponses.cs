@@ -24,7 +24,7 @@ namespace RALDANO.ScannerBridge.Service.Services
         /// </summary>
         private Task<RALDANOTwainDirectResponse> CreateSuccessResponse(RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
         {
-            RALDANOTwainDirectResponse response = new RALDANOTwainDirectResponse
+            return Task.FromResult(new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
@@ -33,8 +33,7 @@ namespace RALDANO.ScannerBridge.Service.Services
                     Success = true,
                     Code = ResourceStrings.GetStringById(28949)
                 }
-            };
-            return Task.FromResult(response);
+            });
         }
 
         /// <summary>
@@ -43,7 +42,7 @@ namespace RALDANO.ScannerBridge.Service.Services
         /// </summary>
         private Task<RALDANOTwainDirectResponse> CreateStatusResponse(RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
         {
-            RALDANOTwainDirectResponse response = new RALDANOTwainDirectResponse
+            return Task.FromResult(new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
@@ -52,8 +51,7 @@ namespace RALDANO.ScannerBridge.Service.Services
                     Success = true,
                     Code = ResourceStrings.GetStringById(28957)
                 }
-            };
-            return Task.FromResult(response);
+            });
         }
 
         /// <summary>
@@ -61,7 +59,7 @@ namespace RALDANO.ScannerBridge.Service.Services
         /// </summary>
         private Task<RALDANOTwainDirectResponse> CreateEndResponse(RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
         {
-            RALDANOTwainDirectResponse response = new RALDANOTwainDirectResponse
+            return Task.FromResult(new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
@@ -70,15 +68,14 @@ namespace RALDANO.ScannerBridge.Service.Services
                     Success = true,
                     Code = ResourceStrings.GetStringById(29029)
                 }
-            };
-            return Task.FromResult(response);
+            });
         }
 
         /// <summary>
         /// Unlike the other success replies, this one attaches a session built from the handler's
         /// sessionId field.
         /// </summary>
-        private Task<RALDANOTwainDirectResponse> CreateSessionResponse2(RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
+        private Task<RALDANOTwainDirectResponse> CreateResetSessionResponse(RALDANOTwainDirectRequest request, CancellationToken cancellationToken)
         {
             RALDANOTwainDirectResponse response = new RALDANOTwainDirectResponse
             {

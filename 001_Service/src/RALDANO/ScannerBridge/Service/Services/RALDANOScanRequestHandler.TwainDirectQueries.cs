@@ -30,7 +30,7 @@ namespace RALDANO.ScannerBridge.Service.Services
             // exception it throws propagates to the caller.
             var scanners = await GetScannersAsync(ct);
 
-            var response = new RALDANOTwainDirectResponse
+            return new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
@@ -52,8 +52,6 @@ namespace RALDANO.ScannerBridge.Service.Services
                     }).ToList()
                 }
             };
-
-            return response;
         }
         public async Task<RALDANOTwainDirectResponse> GetCapabilitiesAsync(RALDANOTwainDirectRequest request, CancellationToken ct)
         {
@@ -62,7 +60,7 @@ namespace RALDANO.ScannerBridge.Service.Services
             var sourceName = request.Params?.SourceName;
             if (string.IsNullOrEmpty(sourceName))
             {
-                return CreateFailureResponse(request, "SCAN_REQUEST_SOURCENAME_REQUIRED", "SourceName is required"); // SCAN_REQUEST_SOURCENAME_REQUIRED
+                return CreateFailureResponse(request, "SCAN_REQUEST_SOURCENAME_REQUIRED", "SourceName is required");
             }
 
             var capabilities = await GetCapabilitiesAsync(sourceName, ct);
@@ -76,7 +74,7 @@ namespace RALDANO.ScannerBridge.Service.Services
 
             // colorModes is null when SupportedColorModes is null; otherwise each enum value
             // becomes its name string. Resolutions and page sizes are passed through as returned.
-            var response = new RALDANOTwainDirectResponse
+            return new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
@@ -104,8 +102,6 @@ namespace RALDANO.ScannerBridge.Service.Services
                     }
                 }
             };
-
-            return response;
         }
 
         /// <summary>
@@ -123,14 +119,14 @@ namespace RALDANO.ScannerBridge.Service.Services
 
             // Data is filled even on failure: a missing ScannerStatus makes every flag false and
             // currentSourceName null, so the status object always carries the same keys.
-            var response = new RALDANOTwainDirectResponse
+            return new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
                 Results = new RALDANOTwainDirectResults
                 {
                     Success = result.Success,
-                    Code = result.Success ? "OK" : "SCANNER_NOT_AVAILABLE" // result.Success ? OK : SCANNER_NOT_AVAILABLE
+                    Code = result.Success ? "OK" : "SCANNER_NOT_AVAILABLE"
                 },
                 Data = new Dictionary<string, object>
                 {
@@ -144,8 +140,6 @@ namespace RALDANO.ScannerBridge.Service.Services
                     }
                 }
             };
-
-            return response;
         }
 
         /// <summary>
@@ -156,7 +150,7 @@ namespace RALDANO.ScannerBridge.Service.Services
         {
             var scanners = await GetScannersAsync(ct);
 
-            var response = new RALDANOTwainDirectResponse
+            return new RALDANOTwainDirectResponse
             {
                 CommandId = request.CommandId,
                 Method = request.Method,
@@ -171,8 +165,6 @@ namespace RALDANO.ScannerBridge.Service.Services
                     }).ToList()
                 }
             };
-
-            return response;
         }
     }
 }

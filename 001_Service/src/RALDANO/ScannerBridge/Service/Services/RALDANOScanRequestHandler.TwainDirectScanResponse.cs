@@ -20,42 +20,42 @@ namespace RALDANO.ScannerBridge.Service.Services {
             // default condition code.
             if (!response.Success || (response.ImageCount <= 0 && (response.Images == null || response.Images.Count == 0)))
             {
-                await using var wErr = new Utf8JsonWriter(responseStream);
-                wErr.WriteStartObject();
-                wErr.WriteString("commandId", request.CommandId);
-                wErr.WriteString("method", request.Method);
-                wErr.WriteStartObject("results");
-                wErr.WriteBoolean(RALDANOTwainDirectActions.Success, false);
-                wErr.WriteString("status", "error");
-                wErr.WriteStartObject(RALDANOTwainDirectActions.Scan);
-                wErr.WriteString("kTWAIN_RC", "kTWRC_FAILURE");
-                wErr.WriteStartObject("session");
-                wErr.WriteBoolean(RALDANOTwainDirectActions.Success, false);
-                wErr.WriteString("kTWAIN_CC", response.Message ?? "kTWCC_FAILURE");
-                wErr.WriteEndObject();
-                wErr.WriteEndObject();
-                wErr.WriteEndObject();
-                wErr.WriteEndObject();
-                await wErr.FlushAsync(cancellationToken);
+                await using var errorWriter = new Utf8JsonWriter(responseStream);
+                errorWriter.WriteStartObject();
+                errorWriter.WriteString("commandId", request.CommandId);
+                errorWriter.WriteString("method", request.Method);
+                errorWriter.WriteStartObject("results");
+                errorWriter.WriteBoolean(RALDANOTwainDirectActions.Success, false);
+                errorWriter.WriteString("status", "error");
+                errorWriter.WriteStartObject(RALDANOTwainDirectActions.Scan);
+                errorWriter.WriteString("kTWAIN_RC", "kTWRC_FAILURE");
+                errorWriter.WriteStartObject("session");
+                errorWriter.WriteBoolean(RALDANOTwainDirectActions.Success, false);
+                errorWriter.WriteString("kTWAIN_CC", response.Message ?? "kTWCC_FAILURE");
+                errorWriter.WriteEndObject();
+                errorWriter.WriteEndObject();
+                errorWriter.WriteEndObject();
+                errorWriter.WriteEndObject();
+                await errorWriter.FlushAsync(cancellationToken);
                 return;
             }
             // A positive ImageCount wins: ImageCount 3 gives 3 even if Images holds 5, while
             // ImageCount 0 with two listed images gives 2.
             int totalImages = response.ImageCount > 0 ? response.ImageCount : (response.Images?.Count ?? 0);
 
-            await using (var w = new Utf8JsonWriter(responseStream))
+            await using (var writer = new Utf8JsonWriter(responseStream))
             {
-                w.WriteStartObject();
-                w.WriteString("commandId", request.CommandId);
-                w.WriteString("method", request.Method);
-                w.WriteStartObject("results");
-                w.WriteBoolean(RALDANOTwainDirectActions.Success, true);
-                w.WriteString("status", RALDANOTwainDirectActions.Success);
-                w.WriteEndObject();
+                writer.WriteStartObject();
+                writer.WriteString("commandId", request.CommandId);
+                writer.WriteString("method", request.Method);
+                writer.WriteStartObject("results");
+                writer.WriteBoolean(RALDANOTwainDirectActions.Success, true);
+                writer.WriteString("status", RALDANOTwainDirectActions.Success);
+                writer.WriteEndObject();
                 // The root object stays open here; its images value is completed by bytes written
                 // straight to the stream below, after this writer is flushed and disposed.
-                w.WritePropertyName(RALDANOTwainDirectActions.Images); w.WriteRawValue("[", true);
-                await w.FlushAsync(cancellationToken);
+                writer.WritePropertyName(RALDANOTwainDirectActions.Images); writer.WriteRawValue("[", true);
+                await writer.FlushAsync(cancellationToken);
             }
 
             for (int i = 0; i < totalImages; i++)

@@ -76,9 +76,9 @@ public class RALDANOScannerBridgeWorker : BackgroundService
                     {
                         logger.LogWarning("Verbindung zur Desktop-App nicht möglich: {Message}", ex.Message);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        logger.LogWarning(ex2, "Fehler beim Herstellen der Desktop-App-Verbindung");
+                        logger.LogWarning(ex, "Fehler beim Herstellen der Desktop-App-Verbindung");
                     }
 
                     // A stop request caught by the inner handler still ends the loop here, because
