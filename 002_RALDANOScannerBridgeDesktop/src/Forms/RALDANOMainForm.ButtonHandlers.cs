@@ -1,7 +1,7 @@
 /*
  * Routes window events into the form's shared async routines, awaiting each one. The routines are
- * refresh, reconnect with true, start-up and licence activation through a modal dialog. Clearing
- * the log and restoring from the tray run synchronously.
+ * refreshing the selected scanner, reloading the scanner list, opening the selected scanner and
+ * licence activation through a modal dialog. Clearing the log runs synchronously.
  */
 using RALDANO.ScannerBridge.Desktop.Core;
 using RALDANO.ScannerBridge.Desktop.Services;
@@ -12,19 +12,19 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
 {
     public partial class RALDANOMainForm : Form
     {
-        private async void OnLicenseCheck(object? sender, EventArgs e)
+        private async void OnScannerSelectionChanged(object? sender, EventArgs e)
         {
-            await RefreshAsync();
+            await RefreshSelectedScannerAsync();
         }
 
-        private async void OnScanStarted(object? sender, EventArgs e)
+        private async void OnRefreshScannersClick(object? sender, EventArgs e)
         {
-            await ConnectAsync(true);
+            await LoadScannersAsync(true);
         }
 
-        private async void OnLanguageChanged2(object? sender, EventArgs e)
+        private async void OnOpenScannerClick(object? sender, EventArgs e)
         {
-            await StartupAsync();
+            await OpenSelectedScannerAsync();
         }
 
         private void ClearLog(object? sender, EventArgs e) => logBox.Clear();
@@ -40,16 +40,14 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                 if (licenseForm.ShowDialog() == DialogResult.OK)
                 {
                     MessageBox.Show(LanguageResourceManager.MSG_LICENSE_ACTIVATED + LicenseHelper.LicenceDisplay);
-                    CreateAndUpdatelicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
+                    CreateAndUpdateLicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
                     AddLicenceMenu();
-                    await ConnectAsync(true);
+                    await LoadScannersAsync(true);
                 }
             }
             catch
             {
             }
         }
-
-        private void RefreshView() => RestoreFromTray();
     }
 }

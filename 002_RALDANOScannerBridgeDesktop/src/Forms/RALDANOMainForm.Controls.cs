@@ -2,9 +2,9 @@
  * Builds the main window in code and keeps its license panel in step with the license state.
  * InitializeControls stacks four groups in one docked content panel: service status, scanner
  * controls, license status and the activity log. It also wires each button to its handler.
- * BuildLicenseGroup builds the license group and fills it once through CreateAndUpdatelicenseUI,
+ * BuildLicenseGroup builds the license group and fills it once through CreateAndUpdateLicenseUI,
  * which can be called again later to rebuild the three feature tiles and the key label.
- * StringDecoder subscribes the form to events from twainService, pipeServer and its own lifecycle.
+ * SubscribeToEvents subscribes the form to events from twainService, pipeServer and its own lifecycle.
  * HandleFormClosing and HandleResize then keep the app in the tray instead of closing it or
  * leaving it on the taskbar.
  */
@@ -30,7 +30,7 @@ public partial class RALDANOMainForm : Form
             Padding = new Padding(10)
         };
 
-        scannerGroup = new GroupBox
+        serviceStatusGroup = new GroupBox
         {
             Text = LanguageResourceManager.LBL_SERVICE_STATUS,
             Dock = DockStyle.Top,
@@ -53,7 +53,7 @@ public partial class RALDANOMainForm : Form
         serviceStatusTable.RowStyles.Add(new RowStyle(SizeType.Percent, 33.33F));
         serviceStatusTable.RowStyles.Add(new RowStyle(SizeType.Percent, 33.33F));
 
-        scannerNameLabel = new Label
+        serviceCaptionLabel = new Label
         {
             Text = LanguageResourceManager.LBL_SERVICE + ":",
             AutoSize = true,
@@ -62,7 +62,7 @@ public partial class RALDANOMainForm : Form
 
         // The bold font is derived from the form's own Font, so it keeps the form's family and
         // size.
-        resolutionLabel = new Label
+        serviceStateLabel = new Label
         {
             Text = LanguageResourceManager.LBL_RUNNING,
             AutoSize = true,
@@ -70,7 +70,7 @@ public partial class RALDANOMainForm : Form
             Font = new Font(Font, FontStyle.Bold)
         };
 
-        colorModeLabel = new Label
+        pipeCaptionLabel = new Label
         {
             Text = LanguageResourceManager.LBL_PIPE_CONNECTION + ":",
             AutoSize = true,
@@ -84,7 +84,7 @@ public partial class RALDANOMainForm : Form
             ForeColor = Color.Orange
         };
 
-        duplexLabel = new Label
+        lastActivityCaptionLabel = new Label
         {
             Text = LanguageResourceManager.LBL_LAST_ACTIVITY + ":",
             AutoSize = true,
@@ -100,16 +100,16 @@ public partial class RALDANOMainForm : Form
 
         // Captions go in column 0 and their values in column 1: service and running state, pipe
         // connection and waiting text, last activity and time.
-        serviceStatusTable.Controls.Add(scannerNameLabel, 0, 0);
-        serviceStatusTable.Controls.Add(resolutionLabel, 1, 0);
-        serviceStatusTable.Controls.Add(colorModeLabel, 0, 1);
+        serviceStatusTable.Controls.Add(serviceCaptionLabel, 0, 0);
+        serviceStatusTable.Controls.Add(serviceStateLabel, 1, 0);
+        serviceStatusTable.Controls.Add(pipeCaptionLabel, 0, 1);
         serviceStatusTable.Controls.Add(connectionLabel, 1, 1);
-        serviceStatusTable.Controls.Add(duplexLabel, 0, 2);
+        serviceStatusTable.Controls.Add(lastActivityCaptionLabel, 0, 2);
         serviceStatusTable.Controls.Add(clockLabel, 1, 2);
 
-        scannerGroup.Controls.Add(serviceStatusTable);
+        serviceStatusGroup.Controls.Add(serviceStatusTable);
 
-        scannerGroup2 = new GroupBox
+        scannerGroup = new GroupBox
         {
             Text = LanguageResourceManager.LBL_SCANNER,
             Dock = DockStyle.Top,
@@ -189,7 +189,7 @@ public partial class RALDANOMainForm : Form
             MaximumSize = new Size(200, 35)
         };
 
-        closeButton2 = new Button
+        testScanButton = new Button
         {
             Text = LanguageResourceManager.LBL_TEST_SCAN,
             Location = new Point(10, 90),
@@ -207,13 +207,13 @@ public partial class RALDANOMainForm : Form
             openButton,
             closeButton,
             messageLabel,
-            closeButton2,
+            testScanButton,
             quickScanButton
         });
 
-        scannerGroup2.Controls.Add(scannerControlPanel);
+        scannerGroup.Controls.Add(scannerControlPanel);
 
-        actionsGroup = new GroupBox
+        logGroup = new GroupBox
         {
             Text = LanguageResourceManager.LBL_ACTIVITY_LOG,
             Dock = DockStyle.Fill,
@@ -239,23 +239,23 @@ public partial class RALDANOMainForm : Form
         };
         clearButton.Click += ClearLog;
 
-        actionsGroup.Controls.Add(clearButton);
-        actionsGroup.Controls.Add(logBox);
+        logGroup.Controls.Add(clearButton);
+        logGroup.Controls.Add(logBox);
 
-        scannerComboBox.SelectedIndexChanged += OnLicenseCheck;
-        refreshButton.Click += OnScanStarted;
-        openButton.Click += OnLanguageChanged2;
-        closeButton.Click += OnOperationRequested;
-        quickScanButton.Click += OnTwainScan;
-        closeButton2.Click += OnDialogShown;
+        scannerComboBox.SelectedIndexChanged += OnScannerSelectionChanged;
+        refreshButton.Click += OnRefreshScannersClick;
+        openButton.Click += OnOpenScannerClick;
+        closeButton.Click += OnCloseScannerClick;
+        quickScanButton.Click += OnQuickScanClick;
+        testScanButton.Click += OnTestScanClick;
 
-        // Docked siblings are laid out from the last added to the first, so scannerGroup takes the
-        // top, scannerGroup2 and the license group stack beneath it, and actionsGroup, added
+        // Docked siblings are laid out from the last added to the first, so serviceStatusGroup takes the
+        // top, scannerGroup and the license group stack beneath it, and logGroup, added
         // first, fills whatever height remains.
-        contentPanel.Controls.Add(actionsGroup);
+        contentPanel.Controls.Add(logGroup);
         contentPanel.Controls.Add(BuildLicenseGroup());
-        contentPanel.Controls.Add(scannerGroup2);
         contentPanel.Controls.Add(scannerGroup);
+        contentPanel.Controls.Add(serviceStatusGroup);
         Controls.Add(contentPanel);
     }
 
@@ -277,7 +277,7 @@ public partial class RALDANOMainForm : Form
         };
 
         // One row of three roughly equal columns, one per licensed feature; its contents are
-        // replaced on every CreateAndUpdatelicenseUI call.
+        // replaced on every CreateAndUpdateLicenseUI call.
         layoutPanel = new TableLayoutPanel()
         {
             ColumnCount = 3,
@@ -317,7 +317,7 @@ public partial class RALDANOMainForm : Form
         actionButton.Click += OnLicenseActivate;
         // Must come after layoutPanel, licenseStatusLabel and actionButton exist, because the call
         // writes to all three; it seeds them from the current LicenseHelper values.
-        CreateAndUpdatelicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
+        CreateAndUpdateLicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
         // Column 0 stretches to give the status label all spare width, and column 1 auto-sizes to
         // the button.
         var licensePanel = new TableLayoutPanel
@@ -347,12 +347,12 @@ public partial class RALDANOMainForm : Form
     /// label and button text. Any exception thrown while rebuilding is caught and dropped, so
     /// callers never see it.
     /// </summary>
-    public void CreateAndUpdatelicenseUI(string key = "", bool status = false)
+    public void CreateAndUpdateLicenseUI(string key = "", bool status = false)
     {
 
         try
         {
-            if (!RALDANOUiThread.EnsureUiThread(this, () => CreateAndUpdatelicenseUI(key, status)))
+            if (!RALDANOUiThread.EnsureUiThread(this, () => CreateAndUpdateLicenseUI(key, status)))
             {
                 return;
             }
@@ -388,17 +388,17 @@ public partial class RALDANOMainForm : Form
 
 
     /// <summary>
-    /// Returns a filled panel holding one docked label, colored green when ActiveLicence is true
+    /// Returns a filled panel holding one docked label, colored green when activeLicence is true
     /// and red otherwise.
     /// </summary>
-    private Panel CreateLicenseRow(string text, bool ActiveLicence)
+    private Panel CreateLicenseRow(string text, bool activeLicence)
     {
         var outer = new Panel
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(5),
             Padding = new Padding(2),
-            BackColor = ActiveLicence
+            BackColor = activeLicence
                 ? Color.FromArgb(232, 245, 233)
                 : Color.FromArgb(255, 235, 235),
             BorderStyle = BorderStyle.None
@@ -420,7 +420,7 @@ public partial class RALDANOMainForm : Form
             Text = text,
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft,
-            ForeColor = ActiveLicence
+            ForeColor = activeLicence
                 ? Color.FromArgb(46, 125, 50)
                 : Color.FromArgb(198, 40, 40),
             Padding = new Padding(10, 0, 0, 0)
@@ -434,16 +434,16 @@ public partial class RALDANOMainForm : Form
     /// Every line adds a handler, so this must run only once; a second call would make each handler
     /// fire twice per event.
     /// </summary>
-    private void StringDecoder()
+    private void SubscribeToEvents()
     {
         twainService.ScanProgress += OnScanProgress;
         FormClosing += HandleFormClosing;
         pipeServer.ConnectionStatusChanged += OnPipeConnectionChanged;
         Resize += HandleResize;
         pipeServer.CommandReceived += OnCommandReceived;
-        Load += OnMenuRefresh;
+        Load += OnFormLoad;
         twainService.ScanCompleted += OnScanCompleted;
-        twainService.ScanError += NumberTable;
+        twainService.ScanError += OnScanError;
     }
 
     private void HandleFormClosing(object? sender, FormClosingEventArgs e)
@@ -467,8 +467,9 @@ public partial class RALDANOMainForm : Form
     private void HandleResize(object? sender, EventArgs e)
     {
         // On minimizing, the window leaves the taskbar and a balloon with a 1000 ms timeout says
-        // it is still running; isExiting suppresses this during shutdown.
-        if (WindowState == FormWindowState.Minimized && !isExiting)
+        // it is still running; isRestoring suppresses this while the window is
+        // restored from the tray.
+        if (WindowState == FormWindowState.Minimized && !isRestoring)
         {
             ShowInTaskbar = false;
             trayIcon.ShowBalloonTip(1000, "RALDANO Scanner Bridge",

@@ -104,10 +104,10 @@ public partial class RALDANOMainForm : Form
     /// Handles scan error arguments: sets the status bar to the error label and logs the message in
     /// red.
     /// </summary>
-    private void NumberTable(object? sender, RALDANOScanErrorEventArgs e)
+    private void OnScanError(object? sender, RALDANOScanErrorEventArgs e)
     {
         // Ensure UI thread for status label updates
-        if (!RALDANOUiThread.EnsureUiThread(this, () => NumberTable(sender, e)))
+        if (!RALDANOUiThread.EnsureUiThread(this, () => OnScanError(sender, e)))
             return;
 
         statusLabel.Text = LanguageResourceManager.LBL_ERROR;

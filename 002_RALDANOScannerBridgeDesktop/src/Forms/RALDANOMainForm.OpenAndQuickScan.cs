@@ -59,7 +59,7 @@ public partial class RALDANOMainForm : Form
             this.messageLabel.Text = $"{info.Manufacturer ?? "Unknown"} {info.Model ?? info.Name}\n{capsText}";
             this.openButton.Enabled = false;
             this.closeButton.Enabled = true;
-            this.closeButton2.Enabled = true;
+            this.testScanButton.Enabled = true;
             this.scannerComboBox.Enabled = false;
             this.refreshButton.Enabled = false;
             this.statusLabel.Text = LanguageResourceManager.LBL_SCANNER_OPENED;

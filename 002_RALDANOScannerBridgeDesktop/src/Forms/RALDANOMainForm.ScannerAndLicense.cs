@@ -27,7 +27,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                 // Both close buttons are disabled before the awaited close, so neither can start a
                 // second close while the first is in progress.
                 this.closeButton.Enabled = false;
-                this.closeButton2.Enabled = false;
+                this.testScanButton.Enabled = false;
                 this.statusLabel.Text = string.Concat(LanguageResourceManager.LBL_CLOSING_SCANNER, ResourceStrings.GetStringById(17965));
                 this.AppendLog(ResourceStrings.GetStringById(17922), Color.Blue);
                 await this.twainService.CloseSourceAsync();
@@ -37,7 +37,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                 this.scannerCapabilities = null;
                 this.openButton.Enabled = true;
                 this.closeButton.Enabled = false;
-                this.closeButton2.Enabled = false;
+                this.testScanButton.Enabled = false;
                 this.scannerComboBox.Enabled = true;
                 this.refreshButton.Enabled = true;
                 // Rebuilds the message from the manufacturer and model of the still-selected item,
@@ -77,9 +77,9 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                     // Runs only on a true result: the UI is rebuilt from the helper's current
                     // display text and activation flag, then the menu is rebuilt and the form
                     // reconnects.
-                    this.CreateAndUpdatelicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
+                    this.CreateAndUpdateLicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
                     this.AddLicenceMenu();
-                    await this.ConnectAsync(true);
+                    await this.LoadScannersAsync(true);
                 }
             }
             catch
@@ -98,9 +98,9 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                 if (flag)
                 {
                     MessageBox.Show(LanguageResourceManager.MSG_LICENSE_ACTIVATED + LicenseHelper.LicenceDisplay);
-                    this.CreateAndUpdatelicenseUI(LicenseHelper.LicenceDisplay, true);
+                    this.CreateAndUpdateLicenseUI(LicenseHelper.LicenceDisplay, true);
                     this.AddLicenceMenu();
-                    await this.ConnectAsync(true);
+                    await this.LoadScannersAsync(true);
                 }
             }
             catch
@@ -122,7 +122,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                 // service is given that handle before the first connect.
                 await this.twainService.InitializeAsync(this.Handle);
                 this.AppendLog(ResourceStrings.GetStringById(16679), Color.Green);
-                await this.ConnectAsync(false);
+                await this.LoadScannersAsync(false);
             }
             catch (Exception innerException)
             {
@@ -151,7 +151,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                         this.AppendLog(ResourceStrings.GetStringById(16852), Color.Orange);
                         this.openButton.Enabled = false;
                         this.closeButton.Enabled = true;
-                        this.closeButton2.Enabled = false;
+                        this.testScanButton.Enabled = false;
                     }
                     else if (this.twainService.IsSourceOpen && this.selectedScannerId == scanner.Name)
                     {
@@ -173,14 +173,14 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
                         }
                         this.openButton.Enabled = false;
                         this.closeButton.Enabled = true;
-                        this.closeButton2.Enabled = true;
+                        this.testScanButton.Enabled = true;
                     }
                     else
                     {
                         // With no source open, only opening is offered.
                         this.openButton.Enabled = true;
                         this.closeButton.Enabled = false;
-                        this.closeButton2.Enabled = false;
+                        this.testScanButton.Enabled = false;
                     }
                     this.AppendLog(string.Concat(ResourceStrings.GetStringById(16554), scanner.Name), Color.Blue);
                 }

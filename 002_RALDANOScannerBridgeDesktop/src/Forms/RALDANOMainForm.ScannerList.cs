@@ -89,7 +89,7 @@ public partial class RALDANOMainForm : Form
 
         try
         {
-            closeButton2.Enabled = false;
+            testScanButton.Enabled = false;
             statusLabel.Text = LanguageResourceManager.LBL_SCANNING + ResourceStrings.GetStringById(20096);
             AppendLog(ResourceStrings.GetStringById(20106) + selectedScanner.Name + ResourceStrings.GetStringById(20096), Color.Blue);
             // Fixed test settings: MaxPages 1 caps the run at a single page.
@@ -124,7 +124,7 @@ public partial class RALDANOMainForm : Form
         }
         finally
         {
-            closeButton2.Enabled = true;
+            testScanButton.Enabled = true;
             statusLabel.Text = LanguageResourceManager.LBL_READY;
         }
     }

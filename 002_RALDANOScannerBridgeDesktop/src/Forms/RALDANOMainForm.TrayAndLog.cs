@@ -24,17 +24,17 @@ public partial class RALDANOMainForm : Form
     {
         // Continues only when EnsureUiThread returns true; otherwise the method returns without
         // touching the window.
-        if (!RALDANOUiThread.EnsureUiThread(this, RefreshView))
+        if (!RALDANOUiThread.EnsureUiThread(this, RestoreFromTray))
             return;
 
-        isExiting = true;
+        isRestoring = true;
         Show();
         ShowInTaskbar = true;
         WindowState = FormWindowState.Normal;
         UpdateConnectionStatus();
         Activate();
         BringToFront();
-        isExiting = false;
+        isRestoring = false;
     }
 
     private void UpdateConnectionStatus()
@@ -75,8 +75,7 @@ public partial class RALDANOMainForm : Form
         if (!RALDANOUiThread.EnsureUiThread(this, () => AppendLog(message, color)))
             return;
 
-        var dt = DateTime.Now;
-        string timestamp = dt.ToString(ResourceStrings.GetStringById(21345));
+        string timestamp = DateTime.Now.ToString(ResourceStrings.GetStringById(21345));
         // Moving the selection to the end makes each SelectionColor apply only to the text
         // appended next.
         logBox.SelectionStart = logBox.TextLength;
@@ -89,8 +88,7 @@ public partial class RALDANOMainForm : Form
         // Past 500 lines, the oldest 100 are dropped; for example, 501 lines become 401.
         if (logBox.Lines.Length > 500)
         {
-            var lines = logBox.Lines.Skip(100).ToArray();
-            logBox.Lines = lines;
+            logBox.Lines = logBox.Lines.Skip(100).ToArray();
         }
     }
 
@@ -128,17 +126,17 @@ public partial class RALDANOMainForm : Form
     }
 
     // Control event handlers
-    private void OnZoomToggle(object? sender, EventArgs e) => ShowSettings();
+    private void OnSettingsClick(object? sender, EventArgs e) => ShowSettings();
 
     private void OnHideToTrayClick(object? sender, EventArgs e) => HideToTray();
 
     private void OnExitClick(object? sender, EventArgs e) => ConfirmExit();
 
-    private void OnLanguageChanged(object? sender, EventArgs e) => ShowScannerUi();
+    private void OnShowScannerUiClick(object? sender, EventArgs e) => ShowScannerUi();
 
-    private void OnAboutClick(object? sender, EventArgs e) => ShowLogViewer();
+    private void OnViewLogsClick(object? sender, EventArgs e) => ShowLogViewer();
 
-    private void OnHelpClick(object? sender, EventArgs e) => ShowAbout();
+    private void OnAboutClick(object? sender, EventArgs e) => ShowAbout();
 
     private void OnLanguageMenuClick(object? sender, EventArgs e)
     {
@@ -149,13 +147,9 @@ public partial class RALDANOMainForm : Form
 
     private void OnRestoreClick(object? sender, EventArgs e) => RestoreFromTray();
 
-    private void OnTrayMenuOpening(object? sender, EventArgs e)
+    private void OnTraySettingsClick(object? sender, EventArgs e)
     {
         RestoreFromTray();
         ShowSettings();
     }
-
-    private void OnExitMenuClick(object? sender, EventArgs e) => ConfirmExit();
-
-    private void OnRestoreMenuClick(object? sender, EventArgs e) => RestoreFromTray();
 }

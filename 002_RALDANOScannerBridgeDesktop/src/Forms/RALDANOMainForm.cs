@@ -36,7 +36,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
         private Label? licenseStatusLabel;
         private Button? actionButton;
         private TableLayoutPanel? layoutPanel;
-        private bool isExiting;
+        private bool isRestoring;
         private bool isConnected = false;
         private NotifyIcon? trayIcon = null;
         private ContextMenuStrip? trayMenu = null;
@@ -45,21 +45,21 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
         private ToolStripStatusLabel? connectionStatusLabel = null;
         private ToolStripStatusLabel? statusScannerLabel = null;
         private Panel? contentPanel = null;
+        private GroupBox? serviceStatusGroup = null;
         private GroupBox? scannerGroup = null;
-        private GroupBox? scannerGroup2 = null;
-        private GroupBox? actionsGroup = null;
-        private Label? scannerNameLabel = null;
-        private Label? resolutionLabel = null;
-        private Label? colorModeLabel = null;
+        private GroupBox? logGroup = null;
+        private Label? serviceCaptionLabel = null;
+        private Label? serviceStateLabel = null;
+        private Label? pipeCaptionLabel = null;
         private Label? connectionLabel = null;
-        private Label? duplexLabel = null;
+        private Label? lastActivityCaptionLabel = null;
         private Label? clockLabel = null;
         private ComboBox? scannerComboBox = null;
         private Button? refreshButton = null;
         private Button? openButton = null;
         private Button? closeButton = null;
         private Label? messageLabel = null;
-        private Button? closeButton2 = null;
+        private Button? testScanButton = null;
         private RichTextBox? logBox = null;
         private Button? clearButton = null;
         private MenuStrip? mainMenuStrip = null;
@@ -104,7 +104,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
 
             // Builds the whole UI, so every control exists before the later steps run.
             ConfigureWindow();
-            StringDecoder();
+            SubscribeToEvents();
 
             // Initialize Tesseract OCR service on startup
             string tessdataPath = Path.Combine(AppContext.BaseDirectory, "tessdata");
@@ -122,7 +122,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
         /// </summary>
         private void ConfigureWindow()
         {
-            Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_FORM_TITLE;
+            Text = LanguageResourceManager.LBL_FORM_TITLE;
             // Opens at 750 by 850 pixels, and the user cannot shrink the window below 600 by 450.
             Size = new Size(750, 850);
             MinimumSize = new Size(600, 450);
@@ -160,45 +160,45 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
             {
                 Dock = DockStyle.Top
             };
-            var fileMenu = new ToolStripMenuItem(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_FILE);
-            fileMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_SETTINGS + "...", null, OnZoomToggle);
+            var fileMenu = new ToolStripMenuItem(LanguageResourceManager.LBL_FILE);
+            fileMenu.DropDownItems.Add(LanguageResourceManager.LBL_SETTINGS + "...", null, OnSettingsClick);
             fileMenu.DropDownItems.Add(new ToolStripSeparator());
-            fileMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_MINIMIZE_TO_TRAY, null, OnHideToTrayClick);
+            fileMenu.DropDownItems.Add(LanguageResourceManager.LBL_MINIMIZE_TO_TRAY, null, OnHideToTrayClick);
             fileMenu.DropDownItems.Add(new ToolStripSeparator());
-            fileMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_EXIT, null, OnExitClick);
+            fileMenu.DropDownItems.Add(LanguageResourceManager.LBL_EXIT, null, OnExitClick);
             mainMenuStrip.Items.Add(fileMenu);
 
-            var toolsMenu = new ToolStripMenuItem(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_SCANNER);
+            var toolsMenu = new ToolStripMenuItem(LanguageResourceManager.LBL_SCANNER);
 
-            toolsMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_QUICK_SCAN + "...", null, OnScanCompleted);
-            toolsMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_TEST_SCAN, null, OnScanRequested);
+            toolsMenu.DropDownItems.Add(LanguageResourceManager.LBL_QUICK_SCAN + "...", null, OnQuickScanClick);
+            toolsMenu.DropDownItems.Add(LanguageResourceManager.LBL_TEST_SCAN, null, OnTestScanClick);
             toolsMenu.DropDownItems.Add(new ToolStripSeparator());
-            toolsMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_REFRESH_SCANNERS, null, OnSettingsClick);
+            toolsMenu.DropDownItems.Add(LanguageResourceManager.LBL_REFRESH_SCANNERS, null, OnRefreshScannersClick);
             toolsMenu.DropDownItems.Add(new ToolStripSeparator());
-            toolsMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_SHOW_SCANNER_UI, null, OnLanguageChanged);
+            toolsMenu.DropDownItems.Add(LanguageResourceManager.LBL_SHOW_SCANNER_UI, null, OnShowScannerUiClick);
             mainMenuStrip.Items.Add(toolsMenu);
 
             // A fresh licence menu replaces the field instance here, so AddLicenceMenu must run
             // after this line to fill the menu that is actually added to the strip.
-            licenseMenuItem = new ToolStripMenuItem(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_LICENSE);
-            licenseActionItem.Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_ENTER_LICENSE_KEY;
+            licenseMenuItem = new ToolStripMenuItem(LanguageResourceManager.LBL_LICENSE);
+            licenseActionItem.Text = LanguageResourceManager.LBL_ENTER_LICENSE_KEY;
             // Handlers are attached here only, not in AddLicenceMenu, so repeated rebuilds never
             // add duplicate Click subscriptions.
-            licenseActionItem.Click += OnPreviewClick;
-            deactivateLicenseItem.Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_DEACTIVATE_LICENSE;
-            deactivateLicenseItem.Click += OnPageDone;
+            licenseActionItem.Click += OnActivateLicenseClick;
+            deactivateLicenseItem.Text = LanguageResourceManager.LBL_DEACTIVATE_LICENSE;
+            deactivateLicenseItem.Click += OnDeactivateLicenseClick;
 
             // Fills the licence submenu according to the current activation state before the menu
             // is added to the strip.
             AddLicenceMenu();
             mainMenuStrip.Items.Add(licenseMenuItem);
 
-            var helpMenu = new ToolStripMenuItem(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_HELP);
-            helpMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_VIEW_LOGS, null, OnAboutClick);
+            var helpMenu = new ToolStripMenuItem(LanguageResourceManager.LBL_HELP);
+            helpMenu.DropDownItems.Add(LanguageResourceManager.LBL_VIEW_LOGS, null, OnViewLogsClick);
             helpMenu.DropDownItems.Add(new ToolStripSeparator());
-            helpMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_ABOUT + "...", null, OnHelpClick);
+            helpMenu.DropDownItems.Add(LanguageResourceManager.LBL_ABOUT + "...", null, OnAboutClick);
             helpMenu.DropDownItems.Add(new ToolStripSeparator());
-            helpMenu.DropDownItems.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_LANGUAGE + "...", null, OnLanguageMenuClick);
+            helpMenu.DropDownItems.Add(LanguageResourceManager.LBL_LANGUAGE + "...", null, OnLanguageMenuClick);
             mainMenuStrip.Items.Add(helpMenu);
 
             // Registers the strip as the form's main menu. It still has to be added to Controls to
@@ -214,7 +214,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
         {
             // Passes itself as the callback to EnsureUiThread. When that call returns false, this
             // invocation stops without touching the menu.
-            if (!Core.RALDANOUiThread.EnsureUiThread(this, AddLicenceMenu))
+            if (!RALDANOUiThread.EnsureUiThread(this, AddLicenceMenu))
             {
                 return;
             }
@@ -227,7 +227,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
             // activate.
             if (LicenseHelper.IsLicenseActivated)
             {
-                licenseActionItem.Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_UPGRADE_LICENSE;
+                licenseActionItem.Text = LanguageResourceManager.LBL_UPGRADE_LICENSE;
                 licenseMenuItem.DropDownItems.Add(licenseActionItem);
                 licenseMenuItem.DropDownItems.Add(new ToolStripSeparator());
                 licenseMenuItem.DropDownItems.Add(deactivateLicenseItem);
@@ -235,7 +235,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
             else
             {
                 licenseMenuItem.DropDownItems.Add(licenseActionItem);
-                licenseActionItem.Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_ACTIVATE_LICENSE;
+                licenseActionItem.Text = LanguageResourceManager.LBL_ACTIVATE_LICENSE;
             }
         }
 
@@ -247,23 +247,23 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
             // Create context menu
             trayMenu = new ContextMenuStrip();
             // The tray context menu offers open, settings and exit, separated by dividers.
-            trayMenu.Items.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_OPEN, null, OnRestoreClick);
+            trayMenu.Items.Add(LanguageResourceManager.LBL_OPEN, null, OnRestoreClick);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_SETTINGS + "...", null, OnTrayMenuOpening);
+            trayMenu.Items.Add(LanguageResourceManager.LBL_SETTINGS + "...", null, OnTraySettingsClick);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_EXIT, null, OnExitMenuClick);
+            trayMenu.Items.Add(LanguageResourceManager.LBL_EXIT, null, OnExitClick);
 
             // Visible is set immediately, so the tray icon shows even while the window is open.
             trayIcon = new NotifyIcon
             {
                 Icon = Icon,
-                Text = RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_FORM_TITLE,
+                Text = LanguageResourceManager.LBL_FORM_TITLE,
                 ContextMenuStrip = trayMenu,
                 Visible = true
             };
 
             // Add double-click event handler
-            trayIcon.DoubleClick += OnRestoreMenuClick;
+            trayIcon.DoubleClick += OnRestoreClick;
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
 
             // Spring makes this label take all leftover width, pushing the connection and scanner
             // labels to the right end of the strip.
-            statusLabel = new ToolStripStatusLabel(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_READY)
+            statusLabel = new ToolStripStatusLabel(LanguageResourceManager.LBL_READY)
             {
                 Spring = true,
                 Dock = DockStyle.Bottom,
@@ -284,13 +284,13 @@ namespace RALDANO.ScannerBridge.Desktop.Forms
 
             // The etched left border visually separates this label from the stretching status
             // text.
-            connectionStatusLabel = new ToolStripStatusLabel(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_SERVICE_WAITING)
+            connectionStatusLabel = new ToolStripStatusLabel(LanguageResourceManager.LBL_SERVICE_WAITING)
             {
                 BorderSides = ToolStripStatusLabelBorderSides.Left,
                 BorderStyle = Border3DStyle.Etched
             };
 
-            statusScannerLabel = new ToolStripStatusLabel(RALDANO.ScannerBridge.Desktop.Core.LanguageResourceManager.LBL_SCANNER_NONE)
+            statusScannerLabel = new ToolStripStatusLabel(LanguageResourceManager.LBL_SCANNER_NONE)
             {
                 BorderSides = ToolStripStatusLabelBorderSides.Left,
                 BorderStyle = Border3DStyle.Etched

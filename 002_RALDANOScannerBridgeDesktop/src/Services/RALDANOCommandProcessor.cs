@@ -218,7 +218,7 @@ namespace RALDANO.ScannerBridge.Desktop.Services
                             // entirely.
                             mainForm.BeginInvoke(new Action(() => {
                                 mainForm.AddLicenceMenu();                                     
-                                mainForm.CreateAndUpdatelicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
+                                mainForm.CreateAndUpdateLicenseUI(LicenseHelper.LicenceDisplay, LicenseHelper.IsLicenseActivated);
                             }));
                         }
                     }
