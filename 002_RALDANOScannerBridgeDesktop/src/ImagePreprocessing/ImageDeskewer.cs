@@ -29,34 +29,34 @@ public class ImageDeskewer
     public double? DetectSkewAngle(Mat source)
     {
         using Mat gray = ToGrayscale(source);
-        List<double> list = new List<double>();
-        double? num = DetectHoughAngle(gray);
-        if (num.HasValue)
+        List<double> readings = new List<double>();
+        double? houghAngle = DetectHoughAngle(gray);
+        if (houghAngle.HasValue)
         {
-            list.Add(num.Value);
+            readings.Add(houghAngle.Value);
         }
-        double? num2 = DetectProjectionAngle(gray);
-        if (num2.HasValue)
+        double? projectionAngle = DetectProjectionAngle(gray);
+        if (projectionAngle.HasValue)
         {
-            list.Add(num2.Value);
+            readings.Add(projectionAngle.Value);
         }
-        double? num3 = DetectContourAngle(gray);
-        if (num3.HasValue)
+        double? contourAngle = DetectContourAngle(gray);
+        if (contourAngle.HasValue)
         {
-            list.Add(num3.Value);
+            readings.Add(contourAngle.Value);
         }
-        if (list.Count == 0)
+        if (readings.Count == 0)
         {
             return null;
         }
         // Median of up to three readings: [-1.2, 0.4, 2.0] gives 0.4. With two readings, Count/2
         // is 1, so [1.0, 3.0] gives the larger value, 3.0.
-        list.Sort();
-        return list[list.Count / 2];
+        readings.Sort();
+        return readings[readings.Count / 2];
     }
 
     /// <summary>
-    /// Straighten skewed image. Auto-detect angl if nit provided.
+    /// Straighten skewed image. Auto-detect angle if not provided.
     /// </summary>
     public Mat? Deskew(Mat source, double? angle = null)
     {
@@ -73,7 +73,7 @@ public class ImageDeskewer
             {
                 return null;
             }
-            return RotateImage(source, 0.0 - angle.Value);
+            return RotateImage(source, -angle.Value);
         }
         return null;
     }
@@ -83,42 +83,40 @@ public class ImageDeskewer
     /// </summary>
     public List<Mat> GenerateDeskewedVariants(Mat source)
     {
-        List<Mat> list = new List<Mat>();
-        double? num = DetectSkewAngle(source);
-        if (!num.HasValue)
+        List<Mat> variants = new List<Mat>();
+        double? angle = DetectSkewAngle(source);
+        if (!angle.HasValue)
         {
             // With no estimate, four blind rotations of ±1 and ±2 degrees are returned, and no
             // unrotated copy is included.
-            double[] array = new double[4] { -2.0, -1.0, 1.0, 2.0 };
-            foreach (double num2 in array)
+            foreach (double blindAngle in new[] { -2.0, -1.0, 1.0, 2.0 })
             {
-                Mat val = RotateImage(source, num2);
-                if (val != null)
+                Mat rotated = RotateImage(source, blindAngle);
+                if (rotated != null)
                 {
-                    list.Add(val);
+                    variants.Add(rotated);
                 }
             }
         }
         else
         {
-            double[] array2 = new double[3] { -1.0, 0.0, 1.0 };
-            foreach (double num3 in array2)
+            foreach (double offset in new[] { -1.0, 0.0, 1.0 })
             {
                 // Tries the estimate and one degree either side. For an estimate of 0.8, the
                 // offset -0.2 is dropped by the 0.3 floor, leaving 0.8 and 1.8. The returned list
                 // can therefore be empty.
-                double num4 = num.Value + num3;
-                if (!(Math.Abs(num4) > MaxAngleCorrection) && !(Math.Abs(num4) < 0.3))
+                double candidate = angle.Value + offset;
+                if (!(Math.Abs(candidate) > MaxAngleCorrection) && !(Math.Abs(candidate) < 0.3))
                 {
-                    Mat val2 = RotateImage(source, 0.0 - num4);
-                    if (val2 != null)
+                    Mat rotated = RotateImage(source, -candidate);
+                    if (rotated != null)
                     {
-                        list.Add(val2);
+                        variants.Add(rotated);
                     }
                 }
             }
         }
-        return list;
+        return variants;
     }
 
     /// <summary>
@@ -128,61 +126,60 @@ public class ImageDeskewer
     {
         try
         {
-            using Mat val = new Mat();
+            using Mat edges = new Mat();
             // Canny edges are dilated with a 3x3 rectangle so that broken strokes join into longer
             // segments.
-            Cv2.Canny(InputArray.Create(gray), OutputArray.Create(val), 50.0, 150.0, 3);
-            using (Mat val2 = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3, 3)))
+            Cv2.Canny(gray, edges, 50.0, 150.0, 3);
+            using (Mat kernel = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(3, 3)))
             {
-                Cv2.Dilate(InputArray.Create(val), OutputArray.Create(val), val2);
+                Cv2.Dilate(edges, edges, kernel);
             }
             // Uses 1 px and 1 degree resolution and 80 votes. Segments must be at least one eighth
             // of the shorter image side, and gaps up to 10 px are bridged.
-            LineSegmentPoint[] array = Cv2.HoughLinesP(InputArray.Create(val), 1.0, Math.PI / 180.0, 80, Math.Min(gray.Width, gray.Height) / 8, 10.0);
-            if (array.Length == 0)
+            LineSegmentPoint[] segments = Cv2.HoughLinesP(edges, 1.0, Math.PI / 180.0, 80, Math.Min(gray.Width, gray.Height) / 8, 10.0);
+            if (segments.Length == 0)
             {
                 return null;
             }
-            List<double> list = new List<double>();
-            LineSegmentPoint[] array2 = array;
-            foreach (LineSegmentPoint lineSegmentPoint in array2)
+            List<double> angles = new List<double>();
+            foreach (LineSegmentPoint segment in segments)
             {
-                double num = lineSegmentPoint.P2.X - lineSegmentPoint.P1.X;
-                double num2 = lineSegmentPoint.P2.Y - lineSegmentPoint.P1.Y;
-                double num3 = Math.Sqrt(num * num + num2 * num2);
-                if (!(num3 < 30.0))
+                double dx = segment.P2.X - segment.P1.X;
+                double dy = segment.P2.Y - segment.P1.Y;
+                double length = Math.Sqrt(dx * dx + dy * dy);
+                if (!(length < 30.0))
                 {
                     // Image rows grow downwards, so the y difference is negated: a line rising to
                     // the right is a positive (counter-clockwise) tilt, as in the other detectors.
-                    double num4 = Math.Atan2(0.0 - num2, num) * 180.0 / Math.PI;
+                    double segmentAngle = Math.Atan2(-dy, dx) * 180.0 / Math.PI;
                     // Folds the angle into [-45, 45] so vertical strokes count like horizontal
                     // ones; 88 degrees becomes -2.
-                    while (num4 > 45.0)
+                    while (segmentAngle > 45.0)
                     {
-                        num4 -= 90.0;
+                        segmentAngle -= 90.0;
                     }
-                    while (num4 < -45.0)
+                    while (segmentAngle < -45.0)
                     {
-                        num4 += 90.0;
+                        segmentAngle += 90.0;
                     }
-                    if (!(Math.Abs(num4) > MaxAngleCorrection))
+                    if (!(Math.Abs(segmentAngle) > MaxAngleCorrection))
                     {
                         // Weights each segment by its length: a 100 px segment adds five entries,
                         // while a 30–39 px segment adds one.
-                        for (int j = 0; j < (int)(num3 / 20.0); j++)
+                        for (int i = 0; i < (int)(length / 20.0); i++)
                         {
-                            list.Add(num4);
+                            angles.Add(segmentAngle);
                         }
                     }
                 }
             }
             // Fewer than three weighted entries is treated as too little evidence.
-            if (list.Count < 3)
+            if (angles.Count < 3)
             {
                 return null;
             }
-            list.Sort();
-            return list[list.Count / 2];
+            angles.Sort();
+            return angles[angles.Count / 2];
         }
         catch
         {
@@ -197,33 +194,33 @@ public class ImageDeskewer
     {
         try
         {
-            using Mat val = new Mat();
+            using Mat binary = new Mat();
             // With the Otsu flag, the 0.0 threshold is ignored and computed from the histogram.
-            Cv2.Threshold(InputArray.Create(gray), OutputArray.Create(val), 0.0, 255.0, ThresholdTypes.Otsu);
-            double num = 0.0;
-            double num2 = 0.0;
+            Cv2.Threshold(gray, binary, 0.0, 255.0, ThresholdTypes.Otsu);
+            double bestAngle = 0.0;
+            double bestVariance = 0.0;
             // Tries whole degrees from -5 to 5, so this detector has one-degree resolution and
             // never reports beyond 5.
-            for (double num3 = -5.0; num3 <= 5.0; num3++)
+            for (double trialAngle = -5.0; trialAngle <= 5.0; trialAngle++)
             {
-                using Mat val2 = RotateImage(val, num3);
-                if (val2 != null)
+                using Mat rotated = RotateImage(binary, trialAngle);
+                if (rotated != null)
                 {
-                    double num4 = ComputeRowProfileVariance(val2);
+                    double variance = ComputeRowProfileVariance(rotated);
                     // The strict comparison keeps the first of any equal maxima.
-                    if (num4 > num2)
+                    if (variance > bestVariance)
                     {
-                        num2 = num4;
-                        num = num3;
+                        bestVariance = variance;
+                        bestAngle = trialAngle;
                     }
                 }
             }
-            if (Math.Abs(num) < 0.3)
+            if (Math.Abs(bestAngle) < 0.3)
             {
                 return null;
             }
             // Returns the negation of the trial rotation that produced the sharpest row profile.
-            return 0.0 - num;
+            return -bestAngle;
         }
         catch
         {
@@ -238,41 +235,39 @@ public class ImageDeskewer
     {
         try
         {
-            using Mat val = new Mat();
-            Cv2.Threshold(InputArray.Create(gray), OutputArray.Create(val), 0.0, 255.0, ThresholdTypes.Otsu);
+            using Mat binary = new Mat();
+            Cv2.Threshold(gray, binary, 0.0, 255.0, ThresholdTypes.Otsu);
             // Inverts the image so dark text becomes nonzero foreground, which is what
             // FindContours traces.
-            Cv2.BitwiseNot(InputArray.Create(val), OutputArray.Create(val));
-            Cv2.FindContours(InputArray.Create(val), out var contours, out var _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
-            List<double> list = new List<double>();
-            double num = gray.Width * gray.Height;
-            for (int j = 0; j < contours.Length; j++)
+            Cv2.BitwiseNot(binary, binary);
+            Cv2.FindContours(binary, out var contours, out var _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+            List<double> angles = new List<double>();
+            double imageArea = gray.Width * gray.Height;
+            foreach (Point[] contour in contours)
             {
-                Point[] array = contours[j];
-                double num2 = Cv2.ContourArea(array, oriented: false);
+                double area = Cv2.ContourArea(contour, oriented: false);
                 // Keeps contours covering 1% to 90% of the image, dropping specks and anything
                 // near page size.
-                if (!(num2 < num * 0.01) && !(num2 > num * 0.9))
+                if (!(area < imageArea * 0.01) && !(area > imageArea * 0.9))
                 {
-                    RotatedRect val2 = Cv2.MinAreaRect(array);
-                    double num3 = val2.Angle;
+                    double rectAngle = Cv2.MinAreaRect(contour).Angle;
                     // Shifts angles below -45 by 90 degrees; for example, -80 becomes 10.
-                    if (num3 < -45.0)
+                    if (rectAngle < -45.0)
                     {
-                        num3 += 90.0;
+                        rectAngle += 90.0;
                     }
-                    if (Math.Abs(num3) <= MaxAngleCorrection)
+                    if (Math.Abs(rectAngle) <= MaxAngleCorrection)
                     {
-                        list.Add(num3);
+                        angles.Add(rectAngle);
                     }
                 }
             }
-            if (list.Count == 0)
+            if (angles.Count == 0)
             {
                 return null;
             }
-            list.Sort();
-            return list[list.Count / 2];
+            angles.Sort();
+            return angles[angles.Count / 2];
         }
         catch
         {
@@ -289,18 +284,18 @@ public class ImageDeskewer
         // between text and blank gaps give high variance. Reads pixels as bytes, so it expects a
         // single-channel 8-bit image. An empty image makes Average throw, and
         // DetectProjectionAngle catches that.
-        double[] array = new double[image.Rows];
+        double[] rowSums = new double[image.Rows];
         for (int i = 0; i < image.Rows; i++)
         {
-            double num = 0.0;
+            double sum = 0.0;
             for (int j = 0; j < image.Cols; j++)
             {
-                num += (double)(int)image.At<byte>(i, j);
+                sum += image.At<byte>(i, j);
             }
-            array[i] = num;
+            rowSums[i] = sum;
         }
-        double num2 = array.Average();
-        return array.Sum((double x) => (x - num2) * (x - num2)) / (double)array.Length;
+        double mean = rowSums.Average();
+        return rowSums.Sum(x => (x - mean) * (x - mean)) / rowSums.Length;
     }
 
     /// <summary>
@@ -315,22 +310,22 @@ public class ImageDeskewer
             {
                 return source.Clone();
             }
-            Point2f center = new Point2f((float)source.Width / 2f, (float)source.Height / 2f);
-            double num = Math.Abs(angleDegrees) * Math.PI / 180.0;
+            Point2f center = new Point2f(source.Width / 2f, source.Height / 2f);
+            double radians = Math.Abs(angleDegrees) * Math.PI / 180.0;
             // Bounding box of the rotated image, truncated. For 1000x500 at 10 degrees: width is
             // 1000·0.985 + 500·0.174 ≈ 1071, and height is 1000·0.174 + 500·0.985 ≈ 666.
-            int width = (int)((double)source.Width * Math.Cos(num) + (double)source.Height * Math.Sin(num));
-            int height = (int)((double)source.Width * Math.Sin(num) + (double)source.Height * Math.Cos(num));
-            Point2f point2f = new Point2f((float)width / 2f, (float)height / 2f);
-            using Mat val = Cv2.GetRotationMatrix2D(center, angleDegrees, 1.0);
+            int width = (int)(source.Width * Math.Cos(radians) + source.Height * Math.Sin(radians));
+            int height = (int)(source.Width * Math.Sin(radians) + source.Height * Math.Cos(radians));
+            Point2f newCenter = new Point2f(width / 2f, height / 2f);
+            using Mat matrix = Cv2.GetRotationMatrix2D(center, angleDegrees, 1.0);
             // Adds the offset between the canvas centres to the translation, so the original
             // centre lands at the centre of the enlarged canvas.
-            val.At<double>(0, 2) = val.At<double>(0, 2) + ((double)point2f.X - (double)center.X);
-            val.At<double>(1, 2) = val.At<double>(1, 2) + ((double)point2f.Y - (double)center.Y);
-            Mat val2 = new Mat();
+            matrix.At<double>(0, 2) += (double)newCenter.X - center.X;
+            matrix.At<double>(1, 2) += (double)newCenter.Y - center.Y;
+            Mat rotated = new Mat();
             // Replicate fills the new corners with edge pixels instead of black.
-            Cv2.WarpAffine(InputArray.Create(source), OutputArray.Create(val2), InputArray.Create(val), new Size(width, height), InterpolationFlags.Linear, BorderTypes.Replicate);
-            return val2;
+            Cv2.WarpAffine(source, rotated, matrix, new Size(width, height), InterpolationFlags.Linear, BorderTypes.Replicate);
+            return rotated;
         }
         catch
         {
@@ -346,8 +341,8 @@ public class ImageDeskewer
         {
             return image.Clone();
         }
-        Mat val = new Mat();
-        Cv2.CvtColor(InputArray.Create(image), OutputArray.Create(val), ColorConversionCodes.BGR2GRAY);
-        return val;
+        Mat gray = new Mat();
+        Cv2.CvtColor(image, gray, ColorConversionCodes.BGR2GRAY);
+        return gray;
     }
 }
