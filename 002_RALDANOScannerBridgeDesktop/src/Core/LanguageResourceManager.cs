@@ -23,8 +23,7 @@ namespace RALDANO.ScannerBridge.Desktop.Core
         {
             try
             {
-                RALDANOLanguage lang = language;
-                switch (lang)
+                switch (language)
                 {
                     case RALDANOLanguage.EN:
                         Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
@@ -58,13 +57,11 @@ namespace RALDANO.ScannerBridge.Desktop.Core
         /// Both a missing key (null from resourceManager) and a thrown exception become
         /// string.Empty, so the two cases can't be told apart.
         /// </summary>
-        public static string GetString(string data)
+        public static string GetString(string key)
         {
             try
             {
-                string strData = resourceManager.GetString(data);
-                if (strData == null) strData = string.Empty;
-                return strData;
+                return resourceManager.GetString(key) ?? string.Empty;
             }
             catch (Exception)
             {
