@@ -147,10 +147,10 @@ public class LanguageForm : Form
                     if (!Directory.Exists(basePath))
                         Directory.CreateDirectory(basePath);
 
-                   var tempPath = Path.Combine(basePath, "scannerbridge.json");
+                   var settingsPath = Path.Combine(basePath, "scannerbridge.json");
                     var wrapped = new SettingsBox<RALDANODesktopSettings>(_settings.Value);
                     var json = JsonSerializer.Serialize(wrapped, new JsonSerializerOptions { WriteIndented = true });
-                    File.WriteAllText(tempPath, json);
+                    File.WriteAllText(settingsPath, json);
 
 
                     // Restart launches a new instance and Exit(0) ends this one at once, so the
